@@ -459,7 +459,7 @@ namespace WelneRix.Audio
             GatePack.CleanUpAtStart();
         }
 
-        private readonly CabinAudio.IAudioOut _out;
+        private readonly IAudioOut _out;
         private readonly object _gate = new();
         private readonly Random _rng = new();
         private AudioPack _pack = AudioPack.Empty;
@@ -513,7 +513,7 @@ namespace WelneRix.Audio
 
         /// <summary>Plays the passenger manifest: how many are on board.</summary>
         public Action<int> ManifestCall { get; set; }
-        public CabinAudio(CabinAudio.IAudioOut output) => _out = output;
+        public CabinAudio(IAudioOut output) => _out = output;
         // The GSX state while syncing is on and GSX is running, else null.
         private static GsxState GsxNow()
         {
@@ -919,7 +919,7 @@ namespace WelneRix.Audio
                     if (s.Landing is not null) _landed = true;
                     // A refly resets the tracker: clear the landing note (so the
                     // next landing is heard) but keep the slots already played.
-                    else if (_landed && s.Phase is >= Flight.Phase.Takeoff and <= Flight.Phase.Approach)
+                    else if (_landed && s.Phase is >= Flight.Phase.TakeoffRoll and <= Flight.Phase.Approach)
                     { _landed = false; _slowSince = null; }
                 }
                 if (!d.OnGround) _maxAlt = Math.Max(_maxAlt, d.AltFt);
@@ -1209,19 +1209,6 @@ namespace WelneRix.Audio
                 return false;
             core.PreviewGate(files);
             return true;
-        }
-
-        /// <summary>The outputs the engine drives. AudioEngine does the real playing.</summary>
-        public interface IAudioOut
-        {
-            bool PaPlaying { get; }
-            bool GatePlaying { get; }
-            void StopAll();
-            void SetPaused(bool paused);
-            void StartAmbiance(string path);
-            void StopAmbiance();
-            void PlayPa(string path);
-            void PlayGate(IReadOnlyList<string> files);
         }
 
         /// <summary>Whether a cabin PA slot has been spoken yet.</summary>

@@ -65,6 +65,18 @@ public sealed partial class Ringer : IDisposable
     private IWavePlayer? _out;
     private WaveStream? _reader;
 
+    /// <summary>
+    /// The plain tone used when a ringtone file is missing, looped: a quick 480 Hz ring for an
+    /// incoming call (0.4 s on, 0.2 s off), a slow 425 Hz ring-back while calling out (1 s on, 4 s off).
+    /// </summary>
+    internal static ISampleProvider FallbackTone(bool incoming)
+    {
+        var tone = new SignalGenerator(8000, 1) { Type = SignalGeneratorType.Sin, Frequency = incoming ? 480 : 425, Gain = 0.3 };
+        return new LoopStream(incoming
+            ? new GatedTone(tone, TimeSpan.FromSeconds(0.4), TimeSpan.FromSeconds(0.2))
+            : new GatedTone(tone, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(4))).ToSampleProvider();
+    }
+
     /// <summary>Loops a stream forever (the ringtone files).</summary>
     private sealed class LoopStream : WaveStream
     {

@@ -16,6 +16,13 @@ namespace WelneRix.Core
         public double? DistanceNm { get; set; }
         public double? BlockMinutes { get; set; }
         public bool IsCharter { get; set; }
+        public bool IsWetLease { get; set; }
+        public int WetLeaseRouteId { get; set; }
+        /// <summary>The airline a wet-lease flight is flown for.</summary>
+        public string? OnBehalf { get; set; }
+        public string? AlsoSoldAs { get; set; }
+        private List<string> _codeshares = new();
+        public List<string> Codeshares { get => _codeshares; set => _codeshares = value ?? new(); }
         /// <summary>Coordinates (when the server sends them).</summary>
         public double? DepLat { get; set; }
         public double? DepLon { get; set; }
@@ -27,11 +34,13 @@ namespace WelneRix.Core
 
         // When the airline's logo is there, show it instead of the code.
         [System.Text.Json.Serialization.JsonIgnore]
-        public System.Windows.Media.ImageSource? Logo => Ui.AirlineLogos.Get(Airline);
+        // Typed object (the bindings take it as it is) so the JSON contract of a route never loads
+        // WPF, which isn't there when the non-UI classes run on their own.
+        public object? Logo => Ui.AirlineLogos.Get(Airline);
         [System.Text.Json.Serialization.JsonIgnore]
-        public System.Windows.Visibility LogoVisibility => Logo == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+        public object LogoVisibility => Logo == null ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
         [System.Text.Json.Serialization.JsonIgnore]
-        public System.Windows.Visibility CodeVisibility => Logo == null ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        public object CodeVisibility => Logo == null ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 
         // Display-only strings
         public string Block => BlockMinutes is double m ? $"{(int)m / 60}:{(int)m % 60:00}" : "-";
@@ -44,6 +53,7 @@ namespace WelneRix.Core
     {
         public string? Airline { get; set; }
         public string? Name { get; set; }
+        public string? IcaoCode { get; set; }
         public double FeeEur { get; set; }
         public List<CharterAirport> Airports { get; set; } = new();
         public List<FleetRef> Fleets { get; set; } = new();
@@ -75,6 +85,10 @@ namespace WelneRix.Core
         public string? CurrentAirport { get; set; }
         public string? TypeCode { get; set; }
         public string? FleetName { get; set; }
+        public string? Airline { get; set; }
+        public string? Callsign { get; set; }
+        /// <summary>Where the plane is when it isn't at the departure.</summary>
+        public string? AtLocation { get; set; }
         public bool AtDeparture { get; set; }
         public bool InUse { get; set; }
         /// <summary>Who's using the plane, e.g. "ai".</summary>
@@ -220,6 +234,21 @@ namespace WelneRix.Core
 
         public string? VatsimPrefileUrl { get; set; }
 
+        // Departure and arrival, for ATC
+        public string? DepRunway { get; set; }
+        public string? ArrRunway { get; set; }
+        public string? Sid { get; set; }
+        public string? Star { get; set; }
+        public string? Wake { get; set; }
+        public string? Selcal { get; set; }
+        public List<OfpFix>? Fixes { get; set; }
+        public double? MagVar { get; set; }
+        public double? MagVarArr { get; set; }
+        public int? TransAltDep { get; set; }
+        public int? TransLevelDep { get; set; }
+        public int? TransAltArr { get; set; }
+        public int? TransLevelArr { get; set; }
+
         public string Summary =>
             $"{Origin} → {Destination}{(string.IsNullOrEmpty(Alternate) ? "" : $" (altn {Alternate})")}  ·  FL{(CruiseAltFt ?? 0) / 100:000}  ·  block fuel {BlockFuelKg:0} kg  ·  ZFW {ZfwKg:0} kg"
             + (Pax is int pax ? $"  ·  {pax} pax" : "")
@@ -241,5 +270,14 @@ namespace WelneRix.Core
             ["est_block_minutes"] = EstBlockMinutes,
             ["ofp_type"] = AircraftIcao
         };
+    }
+
+    /// <summary>A waypoint of the OFP's route.</summary>
+    public class OfpFix
+    {
+        public string? Ident { get; set; }
+        public double Lat { get; set; }
+        public double Lon { get; set; }
+        public bool SidStar { get; set; }
     }
 }

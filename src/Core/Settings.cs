@@ -30,6 +30,36 @@ namespace WelneRix.Core
         public int GateVolume { get; set; } = 70;
         public int GateDistance { get; set; } = 50;
         public string CargoUnits { get; set; } = "kg";
+        public string XPlanePath { get; set; } = "";
+        public string LiveTraffic { get; set; } = "all";            // "off" | "human" | "all"
+        public bool ShowParked { get; set; } = true;
+        public bool XpLabelsPilots { get; set; } = true;
+        public bool XpLabelsAi { get; set; }
+        public bool GroundAgents { get; set; } = true;
+        public string PttBinding1 { get; set; } = "";
+        public string PttBinding2 { get; set; } = "";
+        public bool PttAnswers { get; set; } = true;
+        public string CallMic { get; set; } = "Windows default";
+        public string CallSpeaker { get; set; } = "Windows default";
+        public int CallVolume { get; set; } = 80;
+        public string AtcHf { get; set; } = "";
+        public bool AtcHfStatic { get; set; } = true;
+        public bool AtcCom2 { get; set; }
+        public bool AtcAutoRespond { get; set; }
+        public bool AtcHearAi { get; set; } = true;
+        public string AtcPtt1 { get; set; } = "";
+        public string AtcPtt2 { get; set; } = "";
+        public bool AtcSubtitles { get; set; } = true;
+        public int AtcVolume { get; set; } = 80;
+        public bool AtcCompact { get; set; }
+        public bool CrewOn { get; set; } = true;
+        public string CrewVoice { get; set; } = "Random";
+        public int CrewVolume { get; set; } = 80;
+        public bool GsxSync { get; set; } = true;
+        public bool ChristmasIntro { get; set; } = true;
+        public double IntroVolume { get; set; } = 0.8;
+        public string MapLayer { get; set; } = "dark";
+        public double MapTopRatio { get; set; } = 1;
 
         private static readonly string FilePath = Path.Combine(Log.AppDataDir, "settings.json");
         /// <summary>

@@ -109,7 +109,7 @@ public static class SimBrief
         // An all-digit value such as "123456" is sent as a user id; anything else is sent as a
         // username.
         var param = id.All(char.IsDigit) ? "userid" : "username";
-        var url = $"https://www.simbrief.com/api/xml.fetcher.php?{param}={Uri.EscapeDataString(id)}&json=1";
+        var url = $"{Environment.GetEnvironmentVariable("WELNERIX_SIMBRIEF_URL") ?? "https://www.simbrief.com/api/xml.fetcher.php"}?{param}={Uri.EscapeDataString(id)}&json=1";
         if (!quiet) Log.Info("Fetching latest OFP from SimBrief");
         string body;
         try

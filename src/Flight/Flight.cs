@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
@@ -112,7 +113,7 @@ public class FlightSession
         catch (Exception ex) { Log.Warn("Cargo manifest unreadable", ex); }
         Log.Info($"Flight {flight.FlightId} started: {route.Callsign} {route.Dep}-{route.Arr} on {aircraft?.Registration} ({sim.DisplayName})");
         flight.Begin(new TrackerState(), null);
-        Audio.CabinAudio.Current?.StartFlightAsync(flight); // begin the cabin bed
+        Audio.CabinAudio.Current?.StartFlightAsync(flight, resumed: false); // begin the cabin bed
         return flight;
     }
 
@@ -143,7 +144,7 @@ public class FlightSession
         Log.Info($"Joined {flight.Captain}'s flight {flight.FlightId} ({flight.Route.Callsign} {flight.Route.Dep}-{flight.Route.Arr}) as {flight.MyRole}");
         flight.Begin(new TrackerState(), null);
         flight.Tracker.Note($"Joined {flight.Captain}'s flight as {flight.MyRole}");
-        Audio.CabinAudio.Current?.StartFlightAsync(flight);
+        Audio.CabinAudio.Current?.StartFlightAsync(flight, resumed: false);
         return flight;
     }
     /// <summary>
@@ -163,7 +164,7 @@ public class FlightSession
         {
             Log.Info($"Flight {FlightId}: {FlightTracker.PhaseName(p)}");
             SaveSoon(force: true);
-            if (p is Phase.Approach or Phase.Landing)
+            if (p is Phase.Approach or Phase.Landed)
                 _ = AskForStandAsync();                  // tell SelvoDor which stand we'll park at
         };
         // Begin assumes a current sim. The handler is removed again in End.
@@ -291,7 +292,7 @@ public class FlightSession
         State = null;
         Unsent = null;
         Begin(st, queued);
-        Audio.CabinAudio.Current?.StartFlightAsync(this, resuming: true);
+        Audio.CabinAudio.Current?.StartFlightAsync(this, resumed: true);
     }
 
     private static void DeleteSaved()

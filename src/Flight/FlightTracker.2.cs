@@ -24,8 +24,8 @@ public class FlightTracker
 
     public event Action<Phase>? PhaseChanged;
 
-    public FlightTracker(TrackerState state, string? dest, double? destLat, double? destLon,
-                         string? altn, double? altnLat, double? altnLon)
+    public FlightTracker(TrackerState? state, string? dest, double? destLat = null, double? destLon = null,
+                         string? altn = null, double? altnLat = null, double? altnLon = null)
     {
         S = state ?? new();
         _dest = dest; _destLat = destLat; _destLon = destLon; _altn = altn; _altnLat = altnLat; _altnLon = altnLon;
@@ -273,6 +273,7 @@ public class FlightTracker
                 if (stopped && (d.ParkingBrake || d.EnginesRunning == 0) && _stoppedSince != null && (t - _stoppedSince.Value).TotalSeconds >= 5)
                 {
                     S.BlockOn = t; S.FuelAtBlockOnKg = d.FuelKg;
+                    S.ParkLat = d.Lat; S.ParkLon = d.Lon; S.ParkHdg = d.Hdg; S.ParkAltFt = d.AltFt;
                     S.ArrivalIcao = WhereParked(d);
                     Event(t, $"Block on, fuel {d.FuelKg:0} kg" + (S.ArrivalIcao != null ? $" at {S.ArrivalIcao}" : ""));
                     SetPhase(Phase.OnBlock, t);
@@ -414,6 +415,8 @@ public class FlightTracker
             ["distance_nm"] = Math.Round(S.DistanceNm, 1),
             ["max_alt_ft"] = Math.Round(S.MaxAltFt),
             ["arrival_icao"] = S.ArrivalIcao,
+            ["parked"] = S.ArrivalIcao != null && S.ParkLat != null ? new Dictionary<string, object?>
+                { ["lat"] = Math.Round(S.ParkLat.Value, 6), ["lon"] = Math.Round(S.ParkLon!.Value, 6), ["hdg"] = S.ParkHdg, ["alt_ft"] = S.ParkAltFt } : null,
             ["block_minutes"] = S.BlockOff != null && S.BlockOn != null ? Math.Round((S.BlockOn.Value - S.BlockOff.Value).TotalMinutes, 1) : null,
             ["flight_minutes"] = S.Takeoff != null && S.Landing != null ? Math.Round((S.Landing.Value - S.Takeoff.Value).TotalMinutes, 1) : null,
             ["flags"] = flags,

@@ -20,6 +20,17 @@ public static partial class SelfTest
         return p;
     }
 
+    // The ringtones' folder, and the call client the call checks feed.
+    static string snd = "";
+    static CallClient cc = null!;
+
+    /// <summary>A ringtone ships when Ringer finds a file for it in the sounds folder.</summary>
+    static bool Ringback(string name) => new[] { ".ogg", ".mp3", ".wav" }.Any(x => File.Exists(Path.Combine(snd, name + x)));
+
+    /// <summary>Hands one server message to the call client; an empty one is the other side pressing talk.</summary>
+    static void GotCall(string json) =>
+        cc.Handle(System.Text.Json.JsonDocument.Parse(json == "" ? "{\"t\":\"ptt\",\"on\":1}" : json).RootElement);
+
     static void CallTests(Action<bool, string> Check)
     {
         // One key or two held at once (Ctrl+T), never a third, and letting go of all ends it.

@@ -144,7 +144,7 @@ public static partial class SelfTest
     /// <summary>
     /// A cabin voice for the tests: what the crew says and shows is recorded, the rest is answered with nothing.
     /// </summary>
-    private static CabinAudio Voice(FakeOut o, List<string> said, List<CrewPrompt> shown,
+    private static CabinAudio Crew(FakeOut o, List<string> said, List<CrewPrompt> shown,
                                     Func<bool>? busy = null) => new(o)
     {
         CrewSay = files => { said.Add(string.Join("+", files)); },

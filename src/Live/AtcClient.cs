@@ -70,7 +70,7 @@ public class AtcClient
     public DateTime HeardAt { get; private set; }
     public int? FlagId { get; private set; }               // the last line the server flagged
     public DateTime SuggestAt { get; private set; }
-    public IReadOnlyList<(string Label, string Say)> Suggest { get; private set; }
+    public IReadOnlyList<(string label, string say)> Suggest { get; private set; }
         = Array.Empty<(string, string)>();
     public string Heard { get; private set; } = "";        // your last transmission, shown on the strip
     public string FlagText { get; private set; } = "";      // the flagged line, so the pilot sees exactly it
@@ -432,6 +432,9 @@ public class AtcClient
     }
 
     // ---- inbound -------------------------------------------------------------
+    /// <summary>One relay message as text, handled as the socket path hands it on.</summary>
+    public void Rx(string json) { using var doc = JsonDocument.Parse(json); Handle(doc.RootElement); }
+
     public void Handle(JsonElement m)
     {
         switch (Str(m, "t"))

@@ -10,7 +10,7 @@ namespace WelneRix.Live;
 
 public class CallClient
 {
-    public const string Url = "wss://calls.example/ws";
+    public static string Url => Environment.GetEnvironmentVariable("WELNERIX_CALLS_URL") ?? "wss://calls.example/ws";
     public static CallClient? Current { get; private set; }
 
     public Func<string>? Callsign { get; set; }

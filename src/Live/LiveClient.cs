@@ -29,7 +29,7 @@ namespace WelneRix.Live;
 /// </summary>
 public class LiveClient
 {
-    public const string Url = "wss://traffic-relay.example/ws";
+    public static string Url => Environment.GetEnvironmentVariable("WELNERIX_TRAFFIC_URL") ?? "wss://traffic-relay.example/ws";
 
     /// <summary>The live instance.</summary>
     public static LiveClient? Current { get; private set; }
@@ -59,13 +59,13 @@ public class LiveClient
 
     public static LiveClient Start()
     {
-        // Replaces any earlier instance in Current. The onFatal handler below clears that
+        // Replaces any earlier instance in Current. The afterCrash handler below clears that
         // instance's Connected flag and Store.
         Current = new LiveClient { _cts = new CancellationTokenSource() };
         var me = Current;
         Supervisor.Run("Live traffic (relay)", ct => me.Loop(ct).GetAwaiter().GetResult(),
             me._cts.Token,
-            onFatal: _ => { me.Connected = false; me.Store.Clear(); });
+            afterCrash: _ => { me.Connected = false; me.Store.Clear(); });
         return Current;
     }
 

@@ -127,7 +127,7 @@ public class ParkedTraffic
                 (bool?)x?["cargo"] ?? false))).ToList();
         var assigned = j?["assigned_stands"] as JsonObject; // ICAO → this booking's stand, per airport in the response
         var mine = MyStand?.Invoke();
-        var placed = new List<(TrafficSample, ParkedPlacement)>();
+        var placed = new List<(TrafficSample Sample, ParkedPlacement Where)>();
         var usedId = new HashSet<int>();                  // unique within this fetch
         var noGates = 0;
         foreach (var (icao, elev) in airports)

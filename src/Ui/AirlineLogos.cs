@@ -23,7 +23,20 @@ public static class AirlineLogos
     {
         ["ACR"] = "ACR", ["AZD"] = "AZD", ["ESA"] = "ESA", ["NVO"] = "NVO", ["SHK"] = "SHK", ["NLX"] = "SHK", ["SHC"] = "SHK",
         ["EFY"] = "EFY", ["EFZ"] = "EFY", ["EFC"] = "EFY", ["EGA"] = "EGA", ["NTH"] = "NTH", ["IDH"] = "IDH", ["SelvoDor"] = "SelvoDor",
+        ["DGB"] = "DGB", ["DPF"] = "DGB", ["SOAR"] = "SOAR",
     };
+
+    /// <summary>
+    /// The logo file for a code; a code with no file of its own takes its theme's logo code, so an
+    /// airline opened from a template shows the template's logo.
+    /// </summary>
+    private static string? FileOf(string? code)
+    {
+        if (string.IsNullOrEmpty(code)) return null;
+        if (FileFor.TryGetValue(code, out var file)) return file;
+        var logo = AirlineThemes.For(code).LogoCode;
+        return logo != null && FileFor.TryGetValue(logo, out file) ? file : null;
+    }
 
     // null entries too — a code with no logo is asked for on every button and marker refresh.
     private static readonly Dictionary<string, ImageSource?> Cache = new(StringComparer.OrdinalIgnoreCase);
@@ -33,7 +46,7 @@ public static class AirlineLogos
     {
         // Null, empty or unknown codes give null; family codes resolve to their airline's file, so
         // "NLX" reads SHK.png.
-        if (string.IsNullOrEmpty(airline) || !FileFor.TryGetValue(airline, out var file)) return null;
+        if (FileOf(airline) is not { } file) return null;
         return Resource("Ui/Logos/" + file + ".png");
     }
 
@@ -61,7 +74,7 @@ public static class AirlineLogos
     public static ImageSource? Get(string? airline)
     {
         // Unknown codes are not cached; only the dictionary lookup decides they have no logo.
-        if (string.IsNullOrEmpty(airline) || !FileFor.TryGetValue(airline, out var file)) return null;
+        if (FileOf(airline) is not { } file) return null;
 
         // The lock covers lookup, decode and store, so two threads asking for the same file decode
         // it only once.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
@@ -114,7 +115,46 @@ public static class AirlineThemes
             Body = "#120803", Bar = "#4f1c00", RowA = "#2a1206", RowB = "#361809",
             Line = "#55260f", Hover = "#663017", Accent = "#e8a96e",
         },
+        new()
+        {
+            // One tile for Dragon Pacific and its cargo arm.
+            Key = "DRAGONPACIFIC", Name = "Dragon Pacific", Codes = new[] { "DGB", "DPF" }, LogoCode = "DGB",
+            Body = "#03100e", Bar = "#0b3a33", RowA = "#0f443c", RowB = "#134e45",
+            Line = "#1f5f55", Hover = "#2a6c61", Accent = "#e0b84a",
+        },
     };
+
+    /// <summary>
+    /// Looks for airlines the server names at run time: the server's upcoming list gives each its
+    /// name, codes and radio callsign, and <see cref="Open"/> makes it a theme.
+    /// </summary>
+    public static readonly Dictionary<string, AirlineGroup> Templates = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["SOAR"] = new()
+        {
+            Key = "SOAR", Name = "Soar", LogoCode = "SOAR",
+            Body = "#0a0a14", Bar = "#1d1f45", RowA = "#242652", RowB = "#2b2e5f",
+            Line = "#3a3d74", Hover = "#464a82", Accent = "#ff8a3d",
+        },
+    };
+
+    /// <summary>The themes opened from templates; lock it to read or change it.</summary>
+    public static readonly List<AirlineGroup> Extra = new();
+
+    /// <summary>
+    /// A template's look under the server's name, codes and radio callsign, registered (in place
+    /// of an earlier one with the same key) so <see cref="For"/> finds it by its codes.
+    /// </summary>
+    public static AirlineGroup Open(AirlineGroup t, string name, string[] codes, string? radio)
+    {
+        var g = new AirlineGroup
+        {
+            Key = t.Key, Name = name, Codes = codes, Radio = radio, LogoCode = t.LogoCode,
+            Body = t.Body, Bar = t.Bar, RowA = t.RowA, RowB = t.RowB, Line = t.Line, Hover = t.Hover, Accent = t.Accent,
+        };
+        lock (Extra) { Extra.RemoveAll(x => x.Key == t.Key); Extra.Add(g); }
+        return g;
+    }
 
     /// <summary>
     /// Starts as the all-airlines look until Apply is called.
@@ -122,8 +162,10 @@ public static class AirlineThemes
     public static AirlineGroup Current { get; private set; } = SelvoDor;
 
     /// The group a code belongs to, or the all-airlines one.
-    public static AirlineGroup For(string code) =>
-        Groups.FirstOrDefault(g => g.Has(code)) ?? SelvoDor;
+    public static AirlineGroup For(string code)
+    {
+        lock (Extra) return Groups.FirstOrDefault(g => g.Has(code)) ?? Extra.FirstOrDefault(g => g.Has(code)) ?? SelvoDor;
+    }
 
     /// <summary>
     /// Recolour the window. Per-widget brushes wouldn't do: a new <see cref="SolidColorBrush"/>

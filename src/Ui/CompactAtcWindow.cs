@@ -275,7 +275,7 @@ public class CompactAtcWindow : Window
             : AtcWindow.Replies.Where(r => r.phases != null && (
                   r.phases.Contains(phase) || (phase == "" && r.phases.Contains("Preflight"))))
                 .Take(3).Select(r => (r.label, r.say, active: false))
-                .Append(("Wilco", "wilco", false))
+                .Append((label: "Wilco", say: "wilco", active: false))
                 .ToList();
         var key = string.Join("|", pairs.Select(p => p.say));
         // The key is built only from the spoken text, so a label change with the same text does

@@ -160,6 +160,10 @@ public class CrewPopup : Window
         }
     }
 
+    /// <summary>A prompt from the cabin; the captain's answer goes back to the cabin crew.</summary>
+    public static void Show(Audio.CabinAudio cabin, Window owner, Audio.CrewPrompt p) =>
+        Display(p, id => cabin.CrewButton(id));
+
     public static void Display(Audio.CrewPrompt p, Action<string> pressed)
     {
         // Only one popup is kept open; a new prompt replaces the current one.

@@ -107,39 +107,6 @@ public partial class MainWindow : Window
         }
     }
 
-    // Charters / wet leases: the server checks whether the chosen aircraft may fly
-    // this charter and hands over the callsign and flight number to plan with.
-    private async Task CheckCharterPlanReady(AircraftInfo ac)
-    {
-        // The route is captured before the await so the result can be discarded if the pilot
-        // switched route or aircraft meanwhile.
-        var route = _route;
-        try
-        {
-            var chk = await Api.CharterCheckAsync(route.Airline, route.Dep, route.Arr, ac.Id);
-            if (_route != route || AircraftBox.SelectedItem != ac) return;   // moved on already
-            _charterOk = chk?["ok"]?.GetValue<bool>() == true;
-            if (_charterOk)
-            {
-                // The callsign the operator actually handed over drives the link.
-                route.Callsign = chk?["callsign"]?.GetValue<string>() ?? route.Callsign;
-                route.FlightNumber = chk?["flight_number"]?.GetValue<string>() ?? route.FlightNumber;
-                PlanTitle.Text = CharterTitle(route);
-            }
-            else
-            {
-                PlanWarn.Text = chk?["error"]?.GetValue<string>() ?? "That aircraft can't fly this charter.";
-            }
-        }
-        catch (ApiException ex)
-        {
-            _charterOk = false;
-            PlanWarn.Text = ex.Message;
-        }
-        // Runs after both success and failure, but not when the result was discarded above.
-        CheckPlan();
-    }
-
     // Requests from the embedded flight bag: pilot details or the latest SimBrief OFP.
     private async void Efb_WebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
@@ -158,7 +125,7 @@ public partial class MainWindow : Window
         string reply;
         try
         {
-            string ofp = await SimBrief.FetchLatestJsonAsync(Settings.Current.SimBriefId, forceRefresh: false);
+            string ofp = await SimBrief.FetchLatestJsonAsync(Settings.Current.SimBriefId, quiet: false);
             // The OFP text is spliced in unescaped, so it must itself be a complete JSON value for
             // the reply to stay valid JSON.
             reply = "{\"type\":\"simbrief-ofp\",\"ok\":true,\"data\":" + ofp + "}";

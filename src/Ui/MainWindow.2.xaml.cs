@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using WelneRix.Core;
-using Snapshot = SimConnectBridge.TelemetrySnapshot;
 using static WelneRix.Core.Api;
 
 namespace WelneRix.Ui;
@@ -105,21 +104,21 @@ h2{{font-size:12pt;margin:18px 0 8px;font-weight:600;color:var(--brand);break-af
         if (r.LandingG is { } g) badge.Add($"{g:0.00} G");
         if (r.Bounces > 0) badge.Add($"{r.Bounces} bounce{(r.Bounces > 1 ? "s" : "")}");
         h.Append("<div class='stats'>");
-        h.Append(S("BLOCK TIME", Hm(r.BlockMinutes), $"{UtcTime(r.BlockOff)} → {UtcTime(r.BlockOn)} UTC"));
-        h.Append(S("AIR TIME", Hm(r.AirMinutes), $"{UtcTime(r.Takeoff)} → {UtcTime(r.Landing)} UTC"));
-        h.Append(S("LANDING RATE", r.LandingRateFpm is double l ? $"{l:0} fpm" : "-", string.Join(" · ", badge.Where(x => x != null))));
-        h.Append(S("FUEL USED", Amount(r.FuelUsedKg, " kg"), r.PlannedFuelKg is double pk ? $"{r.PlannedFuelLabel} {pk:#,0} kg" : null));
-        h.Append(S("DISTANCE", Amount(r.DistanceNm, " nm"), r.PlannedDistanceNm is double pn ? $"planned {pn:#,0} nm" : null));
+        h.Append(StatBox("BLOCK TIME", Hm(r.BlockMinutes), $"{UtcTime(r.BlockOff)} → {UtcTime(r.BlockOn)} UTC"));
+        h.Append(StatBox("AIR TIME", Hm(r.AirMinutes), $"{UtcTime(r.Takeoff)} → {UtcTime(r.Landing)} UTC"));
+        h.Append(StatBox("LANDING RATE", r.LandingRateFpm is double l ? $"{l:0} fpm" : "-", string.Join(" · ", badge.Where(x => x != null))));
+        h.Append(StatBox("FUEL USED", WithUnit(r.FuelUsedKg, " kg"), r.PlannedFuelKg is double pk ? $"{r.PlannedFuelLabel} {pk:#,0} kg" : null));
+        h.Append(StatBox("DISTANCE", WithUnit(r.DistanceNm, " nm"), r.PlannedDistanceNm is double pn ? $"planned {pn:#,0} nm" : null));
         // The FL figure is feet divided by 100 and padded to three digits. For example, 35,040 ft
         // gives 350.4, which rounds to FL350, and 4,960 ft gives FL050. Zero or no value shows
         // "-". The planned figure below truncates by integer division, so 35,990 ft gives FL359.
-        h.Append(S("MAX ALTITUDE", r.MaxAltFt is double a && a > 0 ? "FL" + Math.Round(a / 100).ToString("000") : "-",
+        h.Append(StatBox("MAX ALTITUDE", r.MaxAltFt is double a && a > 0 ? "FL" + Math.Round(a / 100).ToString("000") : "-",
             r.PlannedAltFt is int pa ? "planned FL" + (pa / 100).ToString("000") : null));
-        h.Append(S("PASSENGERS", r.Pax is int px ? px.ToString("#,0") : "-",
+        h.Append(StatBox("PASSENGERS", r.Pax is int px ? px.ToString("#,0") : "-",
             r.CargoKg is double cg && cg > 0 ? $"{cg:#,0} kg cargo" : null));
         // Pauses shorter than 60 s read "No", and a null value reads "-". For example, 170 s is
         // 2.83 min and shows "3 min".
-        h.Append(S("PAUSED", r.PausedSeconds is double ps && ps >= 60 ? (ps / 60).ToString("0") + " min"
+        h.Append(StatBox("PAUSED", r.PausedSeconds is double ps && ps >= 60 ? (ps / 60).ToString("0") + " min"
             : r.PausedSeconds != null ? "No" : "-", r.MaxSimRate is double sr ? $"sim rate up to x{sr:0.#}" : null));
         h.Append("</div>");
 
@@ -134,23 +133,23 @@ h2{{font-size:12pt;margin:18px 0 8px;font-weight:600;color:var(--brand);break-af
 
         h.Append("<div class='cols'><div><h2>The flight</h2><table class='kv'>");
         // Distinct keeps a flight number that equals the callsign from being printed twice.
-        h.Append(R("Flight", H(string.Join(" / ", new[] { r.FlightNumber, r.Callsign }.Where(x => !string.IsNullOrEmpty(x)).Distinct()))));
-        h.Append(R("Pilot", H(pilot)));
+        h.Append(Stat("Flight", H(string.Join(" / ", new[] { r.FlightNumber, r.Callsign }.Where(x => !string.IsNullOrEmpty(x)).Distinct()))));
+        h.Append(Stat("Pilot", H(pilot)));
         // Each crew name is encoded before joining, so the <br> separators stay as markup.
-        if (r.Crew.Count > 0) h.Append(R("Crew", string.Join("<br>", r.Crew.Select(H))));
-        h.Append(R("From", H(r.Dep + " " + r.DepName)));
-        h.Append(R("To", H(r.Arr + " " + r.ArrName)));
-        h.Append(R("Aircraft", H((r.Registration + " " + r.TypeCode).Trim())));
-        h.Append(R("Simulator", H(string.Join(" · ", new[] { r.Sim, r.AircraftTitle }.Where(x => !string.IsNullOrEmpty(x))))));
+        if (r.Crew.Count > 0) h.Append(Stat("Crew", string.Join("<br>", r.Crew.Select(H))));
+        h.Append(Stat("From", H(r.Dep + " " + r.DepName)));
+        h.Append(Stat("To", H(r.Arr + " " + r.ArrName)));
+        h.Append(Stat("Aircraft", H((r.Registration + " " + r.TypeCode).Trim())));
+        h.Append(Stat("Simulator", H(string.Join(" · ", new[] { r.Sim, r.AircraftTitle }.Where(x => !string.IsNullOrEmpty(x))))));
         h.Append("</table></div><div><h2>The plan</h2><table class='kv'>");
-        h.Append(R("Route", H(r.PlannedRoute)));
-        h.Append(R("Cruise", r.PlannedAltFt is int ca ? "FL" + (ca / 100).ToString("000") : null));
-        h.Append(R("Alternate", H(r.Alternate)));
-        h.Append(R("Zero fuel weight", r.ZfwKg is double zfw ? $"{zfw:#,0} kg" : null));
+        h.Append(Stat("Route", H(r.PlannedRoute)));
+        h.Append(Stat("Cruise", r.PlannedAltFt is int ca ? "FL" + (ca / 100).ToString("000") : null));
+        h.Append(Stat("Alternate", H(r.Alternate)));
+        h.Append(Stat("Zero fuel weight", r.ZfwKg is double zfw ? $"{zfw:#,0} kg" : null));
         // This capitalises only the first character of the label, so PlannedFuelLabel must be at
         // least one character long or indexing [0] throws.
-        h.Append(R(char.ToUpper(r.PlannedFuelLabel[0]) + r.PlannedFuelLabel[1..], r.PlannedFuelKg is double bk ? $"{bk:#,0} kg" : null));
-        h.Append(R("Passengers / cargo", r.Pax is int cp ? $"{cp:#,0}" + (r.CargoKg is double ck && ck > 0 ? $" · {ck:#,0} kg" : "") : null));
+        h.Append(Stat(char.ToUpper(r.PlannedFuelLabel[0]) + r.PlannedFuelLabel[1..], r.PlannedFuelKg is double bk ? $"{bk:#,0} kg" : null));
+        h.Append(Stat("Passengers / cargo", r.Pax is int cp ? $"{cp:#,0}" + (r.CargoKg is double ck && ck > 0 ? $" · {ck:#,0} kg" : "") : null));
         h.Append("</table></div></div>");
 
         // Money
@@ -167,7 +166,7 @@ h2{{font-size:12pt;margin:18px 0 8px;font-weight:600;color:var(--brand);break-af
         }
         else
         {
-            double net = EconNum(econ["net"]);
+            double net = NumOrZero(econ["net"]);
             string? profile = null;
             try { profile = econ["profile"]?.GetValue<string>(); } catch { /* none */ }
             // A net of exactly zero counts as a profit and is shown green with a "+".
@@ -180,7 +179,7 @@ h2{{font-size:12pt;margin:18px 0 8px;font-weight:600;color:var(--brand);break-af
             // shape skips it.
             if (econ["landing"] is JsonArray land && land.Count == 2)
             {
-                double adj = EconNum(land[1]);
+                double adj = NumOrZero(land[1]);
                 string lname = "Landing";
                 // A missing or non-string name keeps the default "Landing".
                 try { lname = land[0]?.GetValue<string>() ?? lname; } catch { /* keep default */ }

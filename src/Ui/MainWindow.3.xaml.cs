@@ -32,6 +32,24 @@ public partial class MainWindow : Window
     private DateTime _crewSaveAt = DateTime.MinValue;
     private DateTime _volumeSaveAt = DateTime.MinValue;
 
+    private PilotInfo? _pilot;
+    private AirlineGroup? _group;
+    private RouteInfo? _route, _planRoute;          // the route on the plan panel; the one the planner is out for
+    private Ofp? _ofp;
+    private Booking? _booking;
+    private System.Text.Json.Nodes.JsonNode? _logbook, _upcoming;
+    private CallAudio? _micTest;
+    private PttCapture? _pttCapture;
+    private DispatcherTimer? _pttCaptureTimer;
+    private int _pttCaptureSlot, _mapFlightId, _summaryFor, _historyFor;
+    private DateTime _pttCaptureUntil, _planSince;
+    private StackPanel? _moneyHost;
+    private FrameworkElement? _afterIntro;
+    private Snow? _snow;
+    private string? _spokesJs, _spokesDep, _networkJs, _planUrl, _depNote, _depNoteFor, _upcomingJson, _infoKey, _planCallsign, _pickedAircraftReg;
+    private bool _loadingAudio, _loadingCalls, _loadingAirlines, _loadingUnits, _pdfBusy, _filing, _mapReady, _menuOn, _historyLoaded, _dnd,
+        _xpLabelsReady, _plannerReady, _planChecking, _introStarted, _introShown, _efbStarted, _crewHooked;
+
     public MainWindow()
     {
         InitializeComponent();
@@ -453,7 +471,7 @@ public partial class MainWindow : Window
                 // cancelled and opened outside the app.
                 if (!a.Uri.StartsWith("https://acars.efb/", StringComparison.OrdinalIgnoreCase)) { a.Cancel = true; OpenExternal(a.Uri); }
             };
-            c.WebMessageReceived += OnEfbMessage;
+            c.WebMessageReceived += Efb_WebMessageReceived;
             c.Navigate("https://acars.efb/efb.html");
         }
         catch (WebView2RuntimeNotFoundException)

@@ -12,6 +12,7 @@ using WelneRix.Core;
 using WelneRix.Flight;
 using WelneRix.Live;
 using WelneRix.Sim;
+using Res = WelneRix.Ui.Theme;
 
 namespace WelneRix.Ui;
 
@@ -475,6 +476,9 @@ public partial class MainWindow : Window
         => _upcoming is JsonArray
             ? UpcomingEntry(key) is { } u && (bool?)u["ready"] != true
             : KnownUpcoming.Contains(key, StringComparer.OrdinalIgnoreCase);
+
+    // The airlines still being onboarded, as this version knows them.
+    private static readonly string[] KnownUpcoming = { "IDH" };
 
     // The portal's take on what isn't ready yet. A private copy is kept so
     // later changes to the config don't reach into it.

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using WelneRix.Core;
 using WelneRix.Flight;
+using Res = WelneRix.Ui.Theme;
 
 namespace WelneRix.Ui;
 
@@ -384,7 +385,7 @@ public partial class MainWindow
             }
 
             // The airline's logo, to mark whose flight this was.
-            if (AirlineLogos.Get(Vs(f["airline"])) is System.Windows.Media.ImageSource al)
+            if (AirlineLogos.Get(StrOf(f["airline"])) is System.Windows.Media.ImageSource al)
             {
                 var plate = new Border
                 {
@@ -403,28 +404,28 @@ public partial class MainWindow
             left.Children.Add(new TextBlock { Text = "YOUR LAST FLIGHT", Style = l });
             var num = new TextBlock { FontSize = 18, TextTrimming = TextTrimming.CharacterEllipsis };
             // Falls back from the flight number to the callsign, then to "-".
-            num.Inlines.Add(new System.Windows.Documents.Run(Vs(f["flight_number"]) ?? Vs(f["callsign"]) ?? "-") { FontWeight = FontWeights.Bold });
-            num.Inlines.Add(new System.Windows.Documents.Run("   from " + Vs(f["dep"]) + " to " + Vs(f["arr"])));
+            num.Inlines.Add(new System.Windows.Documents.Run(StrOf(f["flight_number"]) ?? StrOf(f["callsign"]) ?? "-") { FontWeight = FontWeights.Bold });
+            num.Inlines.Add(new System.Windows.Documents.Run("   from " + StrOf(f["dep"]) + " to " + StrOf(f["arr"])));
             left.Children.Add(num);
             // The date (the server's UTC timestamp, shown in this PC's time).
-            string? when = DateTime.TryParse(Vs(last["completed_at"]), System.Globalization.CultureInfo.InvariantCulture,
+            string? when = DateTime.TryParse(StrOf(last["completed_at"]), System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var done)
                 ? done.ToLocalTime().ToString("d MMM, HH:mm") : null;
             var crew = f["crew"] as JsonArray ?? new JsonArray();
-            var meOn = crew.FirstOrDefault(c => string.Equals(Vs(c?["username"]), _pilot?.Username, StringComparison.OrdinalIgnoreCase));
-            var withYou = crew.Where(c => !string.Equals(Vs(c?["username"]), _pilot?.Username, StringComparison.OrdinalIgnoreCase)).Select(c => Vs(c?["username"])).ToList();
+            var meOn = crew.FirstOrDefault(c => string.Equals(StrOf(c?["username"]), _pilot?.Username, StringComparison.OrdinalIgnoreCase));
+            var withYou = crew.Where(c => !string.Equals(StrOf(c?["username"]), _pilot?.Username, StringComparison.OrdinalIgnoreCase)).Select(c => StrOf(c?["username"])).ToList();
             // The role and other crew are shown only for a shared flight the pilot was on. A solo
             // flight gives null, which the filter below drops.
             string? whereYou = crew.Count > 1 && meOn != null
-                ? Vs(meOn["role"]) + " with " + string.Join(", ", withYou)
+                ? StrOf(meOn["role"]) + " with " + string.Join(", ", withYou)
                 : null;
 
             left.Children.Add(new TextBlock
             {
                 Text = string.Join("  ·  ", new[]
                 {
-                    Vs(f["dep_name"]) + " to " + Vs(f["arr_name"]),
-                    ((Vs(f["registration"]) + " " + Vs(f["type_code"])).Trim()),
+                    StrOf(f["dep_name"]) + " to " + StrOf(f["arr_name"]),
+                    ((StrOf(f["registration"]) + " " + StrOf(f["type_code"])).Trim()),
                     whereYou,
                     when,
                 }.Where(x => !string.IsNullOrWhiteSpace(x))),
@@ -434,12 +435,12 @@ public partial class MainWindow
             Put(left, 1);
 
             // The flying itself.
-            Put(Stat("FLIGHT TIME", Hm(Vd(f["flight_minutes"]) ?? Vd(f["block_minutes"]))), 2);
-            Put(Stat("LANDING", Vd(f["landing_rate_fpm"]) is double fpm ? $"{fpm:0} fpm" : "-"), 3);
+            Put(Stat("FLIGHT TIME", Hm(NumOf(f["flight_minutes"]) ?? NumOf(f["block_minutes"]))), 2);
+            Put(Stat("LANDING", NumOf(f["landing_rate_fpm"]) is double fpm ? $"{fpm:0} fpm" : "-"), 3);
 
             // How it went commercially: green = profit.
-            double? net = Vd(detail!["econ"]?["net"]);
-            string payout = Vs(detail["payout"]) ?? "";
+            double? net = NumOf(detail!["econ"]?["net"]);
+            string payout = StrOf(detail["payout"]) ?? "";
             // A zero net counts as profit: it is shown green with a "+". Without a net figure, the
             // payout status is shown instead, and anything unlisted or missing reads "In Discord".
             var profit = net is double n

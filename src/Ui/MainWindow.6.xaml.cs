@@ -9,6 +9,7 @@ using WelneRix.Core;
 using WelneRix.Flight;
 using WelneRix.Sim;
 using MessageBox = System.Windows.MessageBox;
+using Res = WelneRix.Ui.Theme;
 
 namespace WelneRix.Ui;
 
@@ -32,7 +33,7 @@ public partial class MainWindow : Window
         "#load{position:absolute;inset:0;display:flex;align-items:center;justify-content:center;color:#8a939e;font-size:14px}\n" +
         "</style></head><body>\n" +
         "<div id=\"load\">Loading the welcome video...</div>\n" +
-        "<video id=\"v\" playsinline preload=\"auto\" src=\"https://fleetapi.example/api/v2/media/acars_welcome.mp4\"></video>\n" +
+        "<video id=\"v\" playsinline preload=\"auto\" src=\"" + Core.Api.BaseUrl + "media/acars_welcome.mp4\"></video>\n" +
         "<div id=\"hint\">Click for sound</div>\n" +
         "<div id=\"bar\"><div id=\"vol\"><svg id=\"mute\" viewBox=\"0 0 24 24\"><path id=\"ic\" d=\"M3 9v6h4l5 5V4L7 9H3zm13.5 3A4.5 4.5 0 0 0 14 8v8a4.5 4.5 0 0 0 2.5-4z\"/></svg>\n" +
         "<input id=\"r\" type=\"range\" min=\"0\" max=\"1\" step=\"0.01\" value=\"" + Core.Settings.Current.IntroVolume.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + "\" aria-label=\"Volume\"></div><button id=\"skip\">Skip Video</button></div>\n" +
@@ -427,6 +428,13 @@ public partial class MainWindow : Window
             UpdateWxLine(dep, wx);
         }
         CheckPlan();
+    }
+
+    /// <summary>The charter departure's weather on the charter bar's line; left as it is when the
+    /// server sends none.</summary>
+    private void UpdateWxLine(string icao, System.Text.Json.Nodes.JsonNode? wx)
+    {
+        if (StrOf(wx?["metar"]) is { Length: > 0 } metar) CharterInfo.Text = $"Weather at {icao}: {metar}";
     }
 
     // ----- Cargo units -----

@@ -13,6 +13,7 @@ using System.Windows.Media;
 using WelneRix.Core;
 using WelneRix.Flight;
 using WelneRix.Sim;
+using Res = WelneRix.Ui.Theme;
 
 namespace WelneRix.Ui;
 
@@ -124,26 +125,6 @@ public partial class MainWindow : Window
         var theme = AirlineThemes.For(airline);
         // A theme that is IsAll has no radio name of its own.
         return theme.IsAll ? null : theme.RadioName;
-    }
-
-    /// <summary>Open the SimBrief planner for the selected route.</summary>
-    private async void PlanSimBrief_Click(object sender, RoutedEventArgs e)
-    {
-        // If the planner can't start, the route screen is left as it is.
-        if (!await EnsurePlannerAsync()) return;
-        _planRoute = _route;
-        // This marks when planning began. Automatic checks ignore OFPs generated before it, and
-        // polling gives up 45 minutes after it.
-        _planSince = DateTime.UtcNow;
-        _planUrl = SimBrief.PlanTabUrl(_route!.Dep, _route.Arr, _route.AircraftIcao, Settings.Current.SimBriefId, _booking);
-        PlanReopen.Visibility = Visibility.Collapsed;
-        Planner.CoreWebView2.Navigate(_planUrl);
-        ShowView(PlannerView);
-        PlannerStatus.Text = !string.IsNullOrWhiteSpace(_ofp?.PlanUrl)
-            ? "You were on your SimBrief briefing - press Generate Flight, or log in to change the aircraft." : "Finding a suitable route and aircraft...";
-        // Stopping first restarts the interval from now.
-        _planTimer.Stop();
-        _planTimer.Start();
     }
 
     /// <summary>One shared SimBrief session, kept in its own area away from the dispatch pages.</summary>
@@ -385,73 +366,6 @@ public partial class MainWindow : Window
             ReadyText.Foreground = Res.Brush(simOk ? "Good" : "InkDim");
         }
         else ReadyText.Visibility = Visibility.Collapsed;
-    }
-
-    private async void StartFlight_Click(object sender, RoutedEventArgs e)
-    {
-        if (_route == null) return;
-
-        // If someone else is flying this callsign, ask before switching to our +1.
-        var network = Network.Current;
-        // A non-null result means the callsign is taken, and the string is the suggested
-        // replacement. An empty suggestion makes AskNewCallsign report that there is no free
-        // callsign.
-        if (network?.WithTimeout(TimeSpan.FromSeconds(5), (c, t) => c.CallsignTaken("", true, t)) is string allocated)
-        {
-            var chosen = network.AllocateFreeCallsign(AskNewCallsign(allocated));
-            if (chosen == null) return;
-            Log.Info($"Callsign {_route.Callsign} is in use - flying as {chosen} instead.");
-            // This replaces _route with a copy, so a pending planner check that still holds the
-            // old route no longer passes its ReferenceEquals test and drops the plan.
-            _route = _route with { Callsign = chosen, FlightNumber = As.FlightNumber(chosen) ?? _route.FlightNumber };
-        }
-
-        var ac = AircraftBox.SelectedItem as AircraftInfo;
-        var (pax, cargo) = ChosenLoad();
-        _openedAt = DateTime.UtcNow;
-
-        try
-        {
-            var stand = ClaimedStand();
-            _lastVarWarnCs = "";
-            _lastVarWarnAt = DateTime.MinValue;
-            // The session starts off the UI thread, so the window stays responsive while it
-            // connects.
-            var s = await Task.Run(() => FlightSession.Start(_route, ac, _ofp, pax, cargo, stand));
-            if (stand?.LockInSim == false) _standMessage = stand.Message;
-            // Session events are marshalled to the UI thread before they touch controls.
-            s.Exited += f => Dispatcher.Invoke(() =>
-            {
-                Refresh();
-                // This matches the tracker's event text exactly, so a change in that wording
-                // silently disables the hint.
-                if (f.Events.Contains("The flight ended without airborne time - it doesn't count.")
-                    && _route?.Kind is "SCHED" or "OPSWORLD")
-                    LastResult.Text = "Start over the flight: press 1 · Go to flight planning, then 2 · Load OFP.";
-            });
-            // Anything that ended the sim session (reconnect found no aircraft, a lost link...) ends the flight
-            s.Tracker.StatusChanged += _ => Dispatcher.Invoke(() =>
-            {
-                // The flight is ended only while no report window is open.
-                if (s.DisconnectReason != null && ReportWindow == null)
-                {
-                    s.ForceEnd(s.DisconnectReason);
-                    LastResult.Text = s.DisconnectReason;
-                }
-            });
-            StartButton.Visibility = Visibility.Collapsed;
-            LoadOfpButton.Visibility = Visibility.Collapsed;
-            PayloadPanel.Visibility = Visibility.Collapsed;
-            _loadedMusic = -1;
-            _planRoute = null;
-            ShowView(FlightView);
-            UpdateFlightView();
-        }
-        catch (Exception ex)
-        {
-            Log.Error("Flight failed to start", ex);
-            MessageBox.Show(this, "Couldn't start the flight: " + ex.Message, "SelvoDor ACARS");
-        }
     }
 
     /// <summary>Ask before switching to another callsign than the one on the booking.</summary>

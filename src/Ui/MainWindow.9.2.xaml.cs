@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         foreach (var item in rows ?? new System.Text.Json.Nodes.JsonArray())
         {
             string label = item?[0]?.GetValue<string>() ?? "";
-            double amount = Amount(item?[1]);
+            double amount = NumOrZero(item?[1]);
             total += amount;
             grid.RowDefinitions.Add(new RowDefinition());
             var name = new TextBlock { Text = label, Margin = new Thickness(0, 1, 16, 1) };
@@ -123,125 +123,5 @@ public partial class MainWindow : Window
     internal static System.Nullable<double> NumOf(System.Text.Json.Nodes.JsonNode n)
     {
         try { return n?.GetValue<double>(); } catch { return null; }
-    }
-
-    // A charter: the airline and departure from the pickers, the destination typed in,
-    // checked with the server before the plan is shown.
-    private async void CharterCheck_Click(object sender, RoutedEventArgs e)
-    {
-        var airline = CharterAirlineBox.SelectedItem as CharterAirline;
-        var dep = CharterDepBox.SelectedItem as CharterAirport;
-        string arr = (CharterArrBox.Text ?? "").Trim().ToUpperInvariant();
-        if (airline == null || dep == null) { CharterInfo.Text = "Pick the airline and where you leave from."; return; }
-        if (arr.Length < 3) { CharterInfo.Text = "Type the destination's ICAO code, e.g. LPPT."; return; }
-        // Checked after the input checks so the user sees input problems first; no server call is
-        // made while a flight is running.
-        if (FlightSession.Active != null) { CharterInfo.Text = "Finish or cancel your flight first."; return; }
-        CharterInfo.Text = "Checking...";
-        try
-        {
-            var check = await Api.CharterCheckAsync(airline.Airline, dep.Icao, arr, null);
-            // A missing reply or a missing or false "ok" counts as refusal; the server's "error"
-            // text is shown when present.
-            if (check == null || !(check["ok"]?.GetValue<bool>() ?? false))
-            {
-                CharterInfo.Text = check?["error"]?.GetValue<string>() ?? "That charter isn't possible.";
-                return;
-            }
-            // Id 0 with IsCharter marks a route built from the check rather than one picked from
-            // the routes list.
-            var route = new RouteInfo
-            {
-                Id = 0, IsCharter = true, Airline = airline.Airline,
-                FlightNumber = check["flight_number"]?.GetValue<string>(),
-                Callsign = check["callsign"]?.GetValue<string>(),
-                Dep = dep.Icao, DepName = dep.Name, DepLat = dep.Lat, DepLon = dep.Lon,
-                Arr = arr, ArrName = check["arr_name"]?.GetValue<string>() ?? arr,
-                ArrLat = (double?)check["arr_lat"], ArrLon = (double?)check["arr_lon"],
-                DistanceNm = (double?)check["distance_nm"], BlockMinutes = (double?)check["est_block_minutes"],
-                Fleets = airline.Fleets.ToList(),
-            };
-            CharterInfo.Text = $"{route.Callsign}: {route.Dep} → {route.Arr} {route.ArrName}, {route.Distance}. Pick the aircraft below, then plan it in SimBrief.";
-            // Clears the list selection so the shown plan is the charter, not a previously picked
-            // route.
-            RoutesGrid.SelectedItem = null;
-            await ShowPlan(route);
-        }
-        catch (ApiException ex)
-        {
-            CharterInfo.Text = ex.Message;
-        }
-    }
-
-    // Re-checks the shown charter for the picked aircraft; a stale answer (another
-    // route or aircraft picked meanwhile) is dropped.
-    private async Task CheckCharterAircraft(AircraftInfo ac)
-    {
-        // Captured before the await so the reply can be matched to the route it was asked for.
-        var route = _route;
-        try
-        {
-            var check = await Api.CharterCheckAsync(route.Airline, route.Dep, route.Arr, ac.Id);
-            // The await can finish after the user picked another route or aircraft; reference
-            // checks against the captured route and aircraft drop such a reply so it never
-            // overwrites the current plan's state.
-            if ((object)_route != route || AircraftBox.SelectedItem != (object)ac) return;
-            _charterOk = check != null && (check["ok"]?.GetValue<bool>() ?? false);
-            if (_charterOk)
-            {
-                route.Callsign = check["callsign"]?.GetValue<string>() ?? route.Callsign;
-                route.FlightNumber = check["flight_number"]?.GetValue<string>() ?? route.FlightNumber;
-                PlanTitle.Text = CharterTitle(route);
-            }
-            else
-            {
-                PlanWarn.Text = check?["error"]?.GetValue<string>() ?? "That aircraft can't fly this charter.";
-            }
-        }
-        catch (ApiException ex)
-        {
-            _charterOk = false;
-            PlanWarn.Text = ex.Message;
-        }
-        // Runs on every path that was not dropped as stale, including failures, so the plan's
-        // readiness is re-evaluated with the new _charterOk.
-        CheckPlan();
-    }
-
-    // The EFB page asks for the latest SimBrief OFP; the reply carries it or the error.
-    private async void Efb_WebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
-    {
-        string? type = null;
-        // A message that is not JSON, or has no string "type", leaves type null and is ignored
-        // below.
-        try { type = System.Text.Json.Nodes.JsonNode.Parse(e.WebMessageAsJson)?["type"]?.GetValue<string>(); } catch { }
-        if (type != "simbrief-ofp") return;
-        string reply;
-        try
-        {
-            string json = await SimBrief.FetchLatestJsonAsync(Settings.Current.SimBriefId, false);
-            // The fetched JSON is spliced in as raw text rather than re-serialized, so the page
-            // receives the plan object itself; this relies on the fetch returning a single
-            // well-formed JSON value.
-            reply = "{\"type\":\"simbrief-ofp\",\"ok\":true,\"data\":" + json + "}";
-        }
-        catch (Exception ex)
-        {
-            // Serializing the error object escapes the message, so any exception text still yields
-            // valid JSON for the page.
-            reply = JsonSerializer.Serialize(new { type = "simbrief-ofp", ok = false, error = ex.Message });
-        }
-        try
-        {
-            // CoreWebView2 is null until the control has initialised; the null check makes the
-            // reply a no-op then instead of throwing.
-            Efb.CoreWebView2?.PostWebMessageAsJson(reply);
-        }
-        catch (Exception ex)
-        {
-            // This handler is async void, so an exception escaping it would not reach any caller;
-            // it is logged here instead.
-            Log.Warn("EFB reply failed", ex);
-        }
     }
 }

@@ -11,7 +11,7 @@ using System.Windows.Media;
 using WelneRix.Audio;
 using WelneRix.Core;
 using WelneRix.Flight;
-using WelneRix.Telemetry;
+using Res = WelneRix.Ui.Theme;
 
 namespace WelneRix.Ui;
 

@@ -83,6 +83,25 @@ public partial class MainWindow
             }))));
     }
 
+    /// <summary>The pilot's card above the logbook and previous flights: name, pilot ID and the
+    /// headline totals from the logbook, or the first-flight state before there are any.</summary>
+    private void RenderProfileCard()
+    {
+        var p = _logbook?["pilot"];
+        var t = _logbook?["totals"];
+        ProfileGrid.Children.Clear();
+        var card = new StackPanel();
+        card.Children.Add(new TextBlock { Text = LbStr(p?["name"]) ?? _pilot?.Name ?? "", Style = (Style)FindResource("H1") });
+        card.Children.Add(new TextBlock
+        {
+            Text = (LbStr(p?["username"]) ?? _pilot?.Username) + "  ·  " + (LbNum(t?["flights"]) > 0
+                ? $"{LbNum(t!["flights"]):#,0} flights  ·  {Hrs(LbNum(t["block_minutes"]))} hours"
+                : "no flights yet - your first one starts from Routes"),
+            Style = (Style)FindResource("Dim"),
+        });
+        ProfileGrid.Children.Add(card);
+    }
+
     /// <summary>Table of string columns: first column wide text, numeric columns to the right.</summary>
     private UIElement LbTable(string[] head, IEnumerable<string[]> rows)
     {

@@ -41,12 +41,6 @@ public partial class MainWindow
     private static string Sentence(string msg) => string.IsNullOrEmpty(msg) ? msg
         : char.ToUpperInvariant(msg[0]) + msg[1..] + (msg.EndsWith(".") ? "" : ".");
 
-    /// <summary>
-    /// Falls back to the JSON text when the value isn't a string, so a number such as 12 comes back
-    /// as "12".
-    /// </summary>
-    private static string Str(JsonNode n) { try { return n?.GetValue<string>(); } catch { return n?.ToString(); } }
-
     // ===== the heartbeat =====
 
     private async Task PollCrew(bool now = false)
@@ -232,57 +226,11 @@ public partial class MainWindow
         if (status == "completed" && FlightSession.Active == s && !_filing)
         {
             Log.Info($"Flight {s.FlightId}: ended by the other pilot");
-            await FilePirep(fromCrew: true, alreadyFiled: true);
+            await FilePirep(auto: true, force: true);
         }
 
         UpdateCrewBar();
     }
 
     private static string Named(string name) => string.IsNullOrEmpty(name) ? "" : " (" + name + ")";
-
-    // A flight-log note when the crew changes. The captain also hears a chime when someone joins.
-    private void NoteCrewChange(FlightSession s, List<CrewMember> before, List<CrewMember> now)
-    {
-        foreach (CrewMember c in now.Where(n => !before.Any(b => b.Username == n.Username)))
-        {
-            s.Tracker.Note($"{c.Username}{Named(c.Name)} joined as {c.Role}");
-            if (!s.IsCrew) try { System.Media.SystemSounds.Asterisk.Play(); } catch { }
-        }
-        foreach (CrewMember c in before.Where(o => !now.Any(b => b.Username == o.Username)))
-            s.Tracker.Note($"{c.Username} left the flight");
-        // Only counted as a swap when the same number of people are aboard; a join or departure is
-        // already noted above.
-        if (now.Count > 1 && before.Count == now.Count && now.Any(c => before.Any(b => b.Username == c.Username && b.Role != c.Role)))
-            s.Tracker.Note("Roles swapped: " + string.Join(", ", now.Select(c => c.Username + " " + c.Role)));
-    }
-
-    // Carry out a shared cabin action locally.
-    private void DoSharedAction(FlightSession s, string kind, string by)
-    {
-        CabinAudio cabin = CabinAudio.Current;
-        switch (kind)
-        {
-            case "board_now": cabin?.BoardNow(); s.Tracker.Note(by + " started boarding"); break;
-            case "board_finish": cabin?.FinishBoardingNow(); s.Tracker.Note(by + " finished boarding"); break;
-            case "board_pause": cabin?.SetBoardingTimerPaused(true); s.Tracker.Note(by + " paused the boarding timer"); break;
-            case "board_resume": cabin?.SetBoardingTimerPaused(false); s.Tracker.Note(by + " restarted the boarding timer"); break;
-            default: return;
-        }
-        Log.Info($"Flight {s.FlightId}: shared action {kind} from {by}");
-        UpdateBoardingBar();
-    }
-
-    // Pass a cabin action to the rest of the crew.
-    private void ShareAction(string kind)
-    {
-        FlightSession s = FlightSession.Active;
-        if (s is null || !s.HasCrew) return;
-        // Sent off the UI thread without waiting; a failure is only logged and the local action
-        // still stands.
-        _ = Task.Run(async () =>
-        {
-            try { await Api.CrewActionAsync(s.FlightId, kind); }
-            catch (Exception ex) { Log.Warn("Couldn't share " + kind + " with the crew", ex); }
-        });
-    }
 }

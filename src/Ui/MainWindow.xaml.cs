@@ -15,6 +15,7 @@ using Microsoft.Win32;
 using WelneRix.Audio;
 using WelneRix.Core;
 using WelneRix.Sim;
+using Res = WelneRix.Ui.Theme;
 
 namespace WelneRix.Ui;
 
@@ -68,13 +69,13 @@ public partial class MainWindow : Window
         if (econ == null)
         {
             // Nothing came back for this flight, so say which it is rather than show a gap.
-            AddNote(PayoutText(pay0, r));
+            AddDimText(PayoutText(pay0, r), host, dim);
             return;
         }
 
         var good = Res.Brush("Good");
         var bad = Res.Brush("Bad");
-        double profit = D(econ["net"]);
+        double profit = ReadDouble(econ["net"]);
 
         // Hero number first - profit is the whole point.
         var hero = new StackPanel
@@ -109,8 +110,8 @@ public partial class MainWindow : Window
         books.ColumnDefinitions.Add(new ColumnDefinition());
         books.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
         books.ColumnDefinitions.Add(new ColumnDefinition());
-        var rev = MoneyCol("REVENUE", econ["revenue"] as JsonArray, dim, bad);
-        var cost = MoneyCol("COSTS & FEES", econ["costs"] as JsonArray, dim, bad);
+        var rev = MoneyGrid("REVENUE", econ["revenue"] as JsonArray, bad);
+        var cost = MoneyGrid("COSTS & FEES", econ["costs"] as JsonArray, bad);
         // Revenue stays in column 0, and column 1 is a fixed 40-pixel gutter.
         Grid.SetColumn(cost, 2);
         books.Children.Add(rev);
@@ -120,7 +121,7 @@ public partial class MainWindow : Window
         // Only a two-item [label, amount] array is shown; any other shape is skipped.
         if (econ["landing"] is JsonArray lb && lb.Count == 2)
         {
-            var v = D(lb[1]);
+            var v = ReadDouble(lb[1]);
             var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
             row.Children.Add(new TextBlock { Text = lb[0]?.GetValue<string>() ?? "Landing", FontWeight = FontWeights.SemiBold });
             row.Children.Add(new TextBlock
@@ -131,7 +132,7 @@ public partial class MainWindow : Window
             host.Children.Add(row);
         }
 
-        AddNote("Taxes, fees and the landing bonus or penalty are all in the profit above. The same breakdown is posted in Discord.");
+        AddDimText("Taxes, fees and the landing bonus or penalty are all in the profit above. The same breakdown is posted in Discord.", host, dim);
     }
 
     // Everything that ends a Money panel without a number: paused, waiting on an admin, rejected,
@@ -173,19 +174,19 @@ public partial class MainWindow : Window
                 if (f == null) continue;
                 // Falls back to started_at when there is no completion time, and reads it as UTC.
                 // An unparseable time shows "-" with an empty sort key.
-                var when = DateTime.TryParse(F(f["completed_at"]) ?? F(f["started_at"]),
+                var when = DateTime.TryParse(StrOf(f["completed_at"]) ?? StrOf(f["started_at"]),
                     CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal,
                     out var d) ? d : (DateTime?)null;
                 rows.Add(new HistoryRow
                 {
-                    Id = (int)(Dbl(f["id"]) ?? 0),
-                    Airline = F(f["airline"]), FlightNumber = F(f["flight_number"]), Callsign = F(f["callsign"]),
-                    RouteText = F(f["dep_icao"]) + " → " + (F(f["arrived_icao"]) ?? F(f["arr_icao"])),
-                    Aircraft = (F(f["registration"]) + "  " + F(f["type_code"])).Trim(),
+                    Id = (int)(NumOf(f["id"]) ?? 0),
+                    Airline = StrOf(f["airline"]), FlightNumber = StrOf(f["flight_number"]), Callsign = StrOf(f["callsign"]),
+                    RouteText = StrOf(f["dep_icao"]) + " → " + (StrOf(f["arrived_icao"]) ?? StrOf(f["arr_icao"])),
+                    Aircraft = (StrOf(f["registration"]) + "  " + StrOf(f["type_code"])).Trim(),
                     Date = when?.ToString("dd MMM yyyy HH:mm", CultureInfo.InvariantCulture) ?? "-",
                     SortKey = when?.ToString("o") ?? "",
-                    Block = Dbl(f["block_minutes"]) is double bm ? $"{(int)bm / 60}:{(int)bm % 60:00}" : "-",
-                    Landing = Dbl(f["landing_rate_fpm"]) is double lr ? $"{lr:0} fpm" : "-",
+                    Block = NumOf(f["block_minutes"]) is double bm ? $"{(int)bm / 60}:{(int)bm % 60:00}" : "-",
+                    Landing = NumOf(f["landing_rate_fpm"]) is double lr ? $"{lr:0} fpm" : "-",
                 });
             }
             // Detaching the handler while the list is replaced and the selection cleared keeps the
@@ -284,6 +285,14 @@ public partial class MainWindow : Window
         return bar;
     }
 
+    private void OpenPassengers(int id)
+    {
+        // Looks up the row again at click time to build the window title. If the grid no
+        // longer holds this id, the title falls back to "flight {id}".
+        var row = (HistoryGrid.ItemsSource as IEnumerable<HistoryRow>)?.FirstOrDefault(r => r.Id == id);
+        new PaxWindow(this, id, row != null ? row.FlightNumber + "  " + row.RouteText : $"flight {id}").Show();
+    }
+
     // --- AI traffic: if the aircraft you picked is flying with an AI crew, you can ask for it back.
     private async void CancelAi_Click(object sender, RoutedEventArgs e)
     {
@@ -366,6 +375,9 @@ public partial class MainWindow : Window
         }
         finally { if (button != null) button.IsEnabled = true; _pdfBusy = false; }
     }
+
+    // The window's handle, for the hidden PDF renderer.
+    private IntPtr Hwnd => new System.Windows.Interop.WindowInteropHelper(this).Handle;
 
     // Writes `html` to a temp file, renders it in a hidden WebView2 and prints that to `path`.
     private async Task<bool> WritePdf(string html, string path)

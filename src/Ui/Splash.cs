@@ -24,6 +24,9 @@ internal static class Splash
     private const double HoldSeconds = 1.2;
     private const double FadeSeconds = 2.4;
 
+    /// <summary>December up to Twelfth Night: the snow and the Christmas intro setting.</summary>
+    public static bool ChristmasSeason => DateTime.Now is var d && (d.Month == 12 || (d.Month == 1 && d.Day <= 6));
+
     // Kept in a static field so the player stays referenced while the sound plays.
     private static SoundPlayer? _player;
 
@@ -109,6 +112,54 @@ internal static class Splash
         catch (Exception e)
         {
             Log.Warn("Intro sound failed", e);
+        }
+    }
+}
+
+/// <summary>Snow falling over a canvas (the welcome page in the Christmas season).</summary>
+internal sealed class Snow
+{
+    private readonly Canvas _canvas;
+    private readonly Random _rnd = new();
+    private readonly List<(System.Windows.Shapes.Ellipse Flake, double Speed, double Drift)> _flakes = new();
+    private readonly System.Windows.Threading.DispatcherTimer _tick = new() { Interval = TimeSpan.FromMilliseconds(33) };
+
+    public Snow(Canvas canvas)
+    {
+        _canvas = canvas;
+        _tick.Tick += (_, _) => Step();
+    }
+
+    /// <summary>Starts or stops the snow; stopped, the canvas is cleared and hidden.</summary>
+    public void Run(bool on)
+    {
+        if (on == _tick.IsEnabled) return;
+        _canvas.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
+        _canvas.Children.Clear();
+        _flakes.Clear();
+        if (!on) { _tick.Stop(); return; }
+        for (int i = 0; i < 80; i++)
+        {
+            double size = 2 + _rnd.NextDouble() * 4;
+            var flake = new System.Windows.Shapes.Ellipse { Width = size, Height = size, Fill = Brushes.White, Opacity = 0.4 + _rnd.NextDouble() * 0.5, IsHitTestVisible = false };
+            Canvas.SetLeft(flake, _rnd.NextDouble() * Math.Max(1, _canvas.ActualWidth));
+            Canvas.SetTop(flake, _rnd.NextDouble() * Math.Max(1, _canvas.ActualHeight));
+            _canvas.Children.Add(flake);
+            _flakes.Add((flake, 0.5 + size / 3, _rnd.NextDouble() - 0.5));
+        }
+        _tick.Start();
+    }
+
+    private void Step()
+    {
+        double w = Math.Max(1, _canvas.ActualWidth), h = _canvas.ActualHeight;
+        foreach (var (flake, speed, drift) in _flakes)
+        {
+            double top = Canvas.GetTop(flake) + speed, left = Canvas.GetLeft(flake) + drift;
+            // A flake that falls off the bottom starts again at the top.
+            if (top > h) { top = -flake.Height; left = _rnd.NextDouble() * w; }
+            Canvas.SetTop(flake, top);
+            Canvas.SetLeft(flake, (left + w) % w);
         }
     }
 }

@@ -63,8 +63,8 @@ public static class Relays
             {
                 var t = Str(m.Text, "t");
                 if (t == "bye") break;
+                // "prefs" (AI wanted, the low flag) changes nothing here: the stand-in has no AI traffic.
                 if (t == "pos") { me.Pos = m.Text; me.PosAt = DateTime.UtcNow; }
-                else if (t == "prefs") { me.Hello["ai"] = m.Text!["ai"]?.DeepClone(); me.Hello["low"] = m.Text["low"]?.DeepClone(); }
             }
         }
         catch (Exception e) when (e is WebSocketException or IOException or OperationCanceledException) { }   // dropped, or the server stops

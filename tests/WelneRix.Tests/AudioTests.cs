@@ -92,19 +92,19 @@ public class AudioTests
         var c = new CabinAudio(rec) { CrewShow = shown.Add, CrewSay = said.Add, CrewBusy = () => false };
         var crew = new CrewVoice("Ana", Enumerable.Range(0, 13).ToDictionary(i => i, i => "c" + i));
         var d = new SimData { T = DateTime.UtcNow, AltFt = 374, OnGround = true };
-        c.Begin(Pack(), 150, "fast", false, null, d, d.T, 374, 228, crew: crew);
-        Run(c, d, null, 305);
+        c.Begin(Pack(), 150, "fast", false, null!, d, d.T, 374, 228, crew: crew);
+        Run(c, d, null!, 305);
         // Security checks started and done, then the question with its two buttons.
         Assert.Equal(new[] { 1, 2 }, shown.Take(2).Select(p => p.Line));
         Assert.Equal(new[] { "c0", "c1" }, said[0]);
         Assert.Equal(new[] { "yes", "notyet" }, shown[^1].Buttons);
         c.CrewButton("notyet");
         Assert.Equal(6, shown[^1].Line);
-        Run(c, d, null, 60);
+        Run(c, d, null!, 60);
         Assert.True(c.PreBoarding);   // held for the captain
         c.CrewButton("ready");
         Assert.Equal(5, shown[^1].Line);
-        Run(c, d, null, 2);
+        Run(c, d, null!, 2);
         Assert.True(c.BoardingInProgress);
         Assert.Contains("PA s1", rec.Played);
     }
@@ -129,6 +129,13 @@ public class AudioTests
         // Cached under the hash of what was downloaded.
         Assert.All(pack.Slots.Values.SelectMany(x => x), f => Assert.Equal(Path.Combine(AudioPack.CacheDir,
             Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(f))).ToLowerInvariant() + Path.GetExtension(f)), f));
+        // A download that doesn't match its sha256 is refused and leaves nothing behind.
+        File.Delete(pack.Slots[8][0]);
+        Media.Damage = "announcements/SDR/slot8.wav";
+        try { Assert.False((await AudioPack.LoadAsync(id)).Slots.ContainsKey(8)); }
+        finally { Media.Damage = null; }
+        Assert.False(File.Exists(pack.Slots[8][0]));
+        Assert.Empty(Directory.GetFiles(AudioPack.CacheDir, "*.part"));
         // Old files and leftover parts go; files in use stay.
         var old = Path.Combine(AudioPack.CacheDir, "old.ogg"); File.WriteAllText(old, "");
         File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-61));
@@ -212,15 +219,15 @@ public class AudioTests
         Assert.Equal(0.49f, CrewVoices.GainFor(wav), 0.03f);
         // The program's cabin audio plays through the engine; the boarding music can't be decoded and is left out.
         using var e = new AudioEngine();
-        CabinAudio.Init(e);
+        var c = new CabinAudio(e);
         var pack = new AudioPack();
         pack.Slots[1] = new() { ogg }; pack.Boarding.Add(bad);
-        CabinAudio.Current.Begin(pack, 150, "fast", false, null, null, DateTime.UtcNow, null, null);
-        CabinAudio.Current.BoardNow();
+        c.Begin(pack, 150, "fast", false, null!, null!, DateTime.UtcNow, null, null);
+        c.BoardNow();
         e.PlayGate(new[] { wav, bad, ogg });
         Assert.True(e.PaPlaying && e.GatePlaying);
         Assert.False(e.AmbiancePlaying);
-        CabinAudio.Current.Stop();
+        c.Stop();
         Assert.False(e.PaPlaying || e.GatePlaying);
     }
 

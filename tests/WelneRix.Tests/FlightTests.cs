@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using WelneRix.Core;
 using WelneRix.Flight;
 using WelneRix.Sim;
@@ -29,7 +30,7 @@ public class FlightTrackerTests
             return this;
         }
         public Ac Set(Action<SimData> a) { a(D); return this; }
-        /// <summary>Pushed back, taxied, took off and climbed to about 20000 ft.</summary>
+        /// <summary>Taxied out, took off and climbed to about 20000 ft.</summary>
         public Ac Airborne() => Set(d => { d.ParkingBrake = false; d.Beacon = true; d.EnginesRunning = 2; d.GsKt = 12; }).Step(60)
             .Set(d => { d.GsKt = d.IasKt = 150; }).Step(20)
             .Set(d => { d.OnGround = false; d.VsFpm = 2000; d.GsKt = 280; }).Step(600);
@@ -70,8 +71,6 @@ public class FlightTrackerTests
         var pirep = JsonSerializer.Serialize(tr.BuildPirep("xplane"), Api.Json);
         Assert.Contains("\"parked\":{\"lat\":", pirep);
         Assert.Contains("\"arrival_icao\":\"EGLL\"", pirep);
-        var seqs = tr.PendingSnapshot(5000).Select(p => p.Seq).ToList();
-        Assert.Equal(seqs.Count, seqs.Distinct().Count());
 
         // Parked far from the destination: no auto-file and no parked spot.
         var away = Feed(a, 10);
@@ -95,4 +94,153 @@ public class FlightTrackerTests
         Assert.Contains(Fly(d => d.FuelKg += 2000), f => f.StartsWith("fuel added in flight"));
         Assert.Contains(Fly(d => d.SimRate = 4), f => f.StartsWith("sim rate up to x4"));
     }
+}
+
+/// <summary>Flights through FlightSession: the X-Plane stand-in is the simulator, the server stand-in the server.</summary>
+[Collection("app")]
+public class FlightSessionTests(ServerFixture fx)
+{
+    static bool WaitFor(Func<bool> ok, double secs)
+    {
+        var until = DateTime.UtcNow.AddSeconds(secs);
+        while (!ok()) { if (DateTime.UtcNow > until) return false; Thread.Sleep(100); }
+        return true;
+    }
+
+    static int FreePort()
+    {
+        using var u = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        return ((System.Net.IPEndPoint)u.Client.LocalEndPoint!).Port;
+    }
+
+    /// <summary>Runs a job with the stand-in X-Plane playing the sample flight (parked at an LPPT gate first),
+    /// SimManager reading it, SMU0001 signed in, and SDR101 LPPT-LPPR with CS-SDA and its SimBrief OFP.</summary>
+    async Task Run(Func<XPlaneStub.XPlaneStandIn, RouteInfo, AircraftInfo, Ofp, Task> job)
+    {
+        var set = Settings.Current;
+        set.SimMode = "xplane"; set.XPlanePort = FreePort(); set.XPlaneListenPort = FreePort();
+        var xp = XPlaneStub.XPlaneStandIn.Start(Path.Combine(AppContext.BaseDirectory, "sample-flight.txt"), set.XPlanePort);
+        var sim = SimManager.Start();
+        try
+        {
+            Assert.True(WaitFor(() => sim.Connected && sim.Last != null, 10), "no simulator");
+            await fx.SignInAsync();
+            var route = (await Api.RoutesAsync("LPPT", "SDR", "SDR101")).Routes[0];
+            var ac = (await Api.RouteAircraftAsync(route.Id)).First(a => a.Registration == "CS-SDA");
+            var ofp = await SimBrief.FetchLatestAsync("123456");
+            xp.Seek(0);                                    // parked at the gate for the first 10 s
+            await job(xp, route, ac, ofp);
+        }
+        finally
+        {
+            // A flight left open would block the next one.
+            await fx.SignInAsync();
+            if (FlightSession.Active is { } left) await left.CancelAsync();
+            sim.Stop(); xp.Dispose();
+        }
+    }
+
+    static async Task<JsonNode> Summary(int id) => (await Api.FlightSummaryAsync(id))!["flight"]!;
+
+    [Fact]
+    public Task FlyAFlight() => Run(async (xp, route, ac, ofp) =>
+    {
+        var s = await FlightSession.StartAsync(route, ac, ofp);
+        var phases = new List<Phase>();
+        s.Tracker.PhaseChanged += phases.Add;
+        Assert.True(WaitFor(() => s.Tracker.AutoFileReady, 200), "not ready to file in " + s.Tracker.S.Phase);
+        Assert.Equal([Phase.TaxiOut, Phase.TakeoffRoll, Phase.Climb, Phase.Cruise, Phase.Descent, Phase.Landed, Phase.TaxiIn,
+            Phase.OnBlock], phases);
+        Assert.True(s.SentPoints > 0, "nothing uploaded during the flight");
+        await s.FileAsync();
+        Assert.Null(FlightSession.Active);
+
+        var f = await Summary(s.FlightId);
+        Assert.Equal("completed", (string?)f["status"]);
+        // Every point reached the server once: seqs run 1..NextSeq-1.
+        Assert.Equal(s.Tracker.S.NextSeq - 1, (int)f["positions"]!);
+        Assert.Equal(-150, (double)f["landing_rate_fpm"]!, 0);
+        Assert.True((double)f["landing_g"]! >= 1.2 && (int)f["bounces"]! == 1);
+        Assert.True((double)f["block_minutes"]! > 1.5 && (double)f["flight_minutes"]! > 1);
+        Assert.InRange((double)f["fuel_used_kg"]!, 390, 430);
+        Assert.Equal("LPPR", (string?)f["arrival_icao"]);
+        Assert.Equal(41.244, (double)f["parked"]!["lat"]!, 3);
+        var rep = WelneRix.Ui.FlightReport.FromSession(s);
+        Assert.Equal((s.Route.Dep, s.Route.Arr), (rep.Dep, rep.Arr));
+        Assert.True(rep.BlockMinutes > 0 && rep.LandingRateFpm < 0);
+    });
+
+    [Fact]
+    public Task ResumeKeepsIdStateAndUnsentPoints() => Run(async (xp, route, ac, ofp) =>
+    {
+        var s = await FlightSession.StartAsync(route, ac, ofp);
+        Assert.True(WaitFor(() => s.Tracker.PendingCount > 0, 5));
+        s.SaveNow();
+        var back = FlightSession.LoadSaved()!;
+        Assert.Equal(s.FlightId, back.FlightId);
+        var unsent = back.Unsent!.Select(p => p.Seq).ToList();
+        Assert.NotEmpty(unsent);
+        s.Discard();                                   // the app closes without filing
+        back.Resume();
+        Assert.Same(back, FlightSession.Active);
+        Assert.Equal(unsent, back.Tracker.PendingSnapshot(100).Select(p => p.Seq).Take(unsent.Count));
+        Assert.Contains(back.Tracker.EventsSnapshot(), e => e.Text.Contains("resumed"));
+        // New points go on from the saved numbering.
+        Assert.True(WaitFor(() => back.Tracker.PendingCount > unsent.Count, 5));
+        Assert.Equal(unsent.Max() + 1, back.Tracker.PendingSnapshot(100)[unsent.Count].Seq);
+        Assert.True(await back.FlushAsync());
+        Assert.Equal(back.Tracker.S.NextSeq - 1, (int)(await Summary(back.FlightId))["positions"]!);
+    });
+
+    [Fact]
+    public Task CancelAStartedFlight() => Run(async (xp, route, ac, ofp) =>
+    {
+        var s = await FlightSession.StartAsync(route, ac, ofp);
+        Assert.True(WaitFor(() => s.Tracker.PendingCount > 0, 5));
+        await s.CancelAsync();
+        Assert.Null(FlightSession.Active);
+        Assert.Null(FlightSession.LoadSaved());
+        Assert.Equal("cancelled", (string?)(await Summary(s.FlightId))["status"]);
+        // Positions for a cancelled flight are refused.
+        Assert.False(await s.FlushAsync());
+        Assert.Contains("no longer active", s.UploadStatus);
+    });
+
+    [Fact]
+    public async Task StandAssignedOnTheApproach()
+    {
+        var dir = Directory.CreateTempSubdirectory("xp").FullName;
+        var nav = Directory.CreateDirectory(Path.Combine(dir, "Global Scenery", "Global Airports", "Earth nav data")).FullName;
+        File.WriteAllLines(Path.Combine(nav, "apt.dat"), ["I", "1100 Version", "", "1 228 0 0 LPPR Porto",
+            "1300 41.2440 -8.6720 90 gate jets Gate 3", "1300 41.2445 -8.6725 90 gate heavy|jets Gate 4", "99"]);
+        Settings.Current.XPlanePath = dir;
+        try
+        {
+            await Run(async (xp, route, ac, ofp) =>
+            {
+                var s = await FlightSession.StartAsync(route, ac, ofp);
+                xp.Seek(76);                               // top of descent, 12000 ft
+                Assert.True(WaitFor(() => s.Stand != null, 30), "no stand in " + s.Tracker.S.Phase);
+                Assert.Contains(s.Stand, new[] { "3", "4" });
+                Assert.Equal(s.Stand, (string?)(await Summary(s.FlightId))["stand"]);
+            });
+        }
+        finally { Settings.Current.XPlanePath = ""; }
+    }
+
+    [Fact]
+    public Task JoinACrewFlight() => Run(async (xp, route, ac, ofp) =>
+    {
+        var cap = await FlightSession.StartAsync(route, ac, ofp);
+        var inv = await Api.CrewInviteAsync(cap.FlightId, "SMU0002", "PM", ofp);
+        await fx.SignInAsync("SMU0002", "4321");
+        var crew = FlightSession.Join(await Api.CrewAnswerAsync((int)inv["invite_id"]!, true));
+        Assert.Same(crew, FlightSession.Active);
+        Assert.True(crew.IsCrew && crew.HasCrew);
+        Assert.Equal((cap.FlightId, "SMU0001", "PM", "LPPR"), (crew.FlightId, crew.Captain, crew.MyRole, crew.Route.Arr));
+        Assert.Equal(ofp.DestLat, crew.Ofp!.DestLat);
+        await crew.CancelAsync();                         // the crew member leaves
+        await fx.SignInAsync();
+        await cap.CancelAsync();
+    });
 }

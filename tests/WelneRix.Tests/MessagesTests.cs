@@ -26,7 +26,7 @@ public class MessagesTests
     {
         var st = Settings.Current;
         st.SimMode = "xplane"; st.XPlanePort = FreePort(); st.XPlaneListenPort = FreePort();
-        using var xp = XPlaneStandIn.Start(Path.Combine(AppContext.BaseDirectory, "sample-flight.txt"), st.XPlanePort);
+        using var xp = XPlaneStandIn.Start(Path.Combine(AppContext.BaseDirectory, "sample-flight.txt"), st.XPlanePort, bridgePort: FreePort());
         var sim = SimManager.Start();
         FlightSession? s = null;
         try

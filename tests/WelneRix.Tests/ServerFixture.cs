@@ -4,6 +4,9 @@ using Microsoft.AspNetCore.Builder;
 using WelneRix.Core;
 using Xunit;
 
+// The program's statics (Settings, Api, SimManager) and the X-Plane ports are one per process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WelneRix.Tests;
 
 /// <summary>The tests that share the process-wide statics (Api.Token, Settings, the server URLs) run here, one at a time.</summary>

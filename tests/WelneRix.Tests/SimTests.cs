@@ -27,12 +27,13 @@ public class SimTests
         return true;
     }
 
-    /// <summary>The X-Plane stand-in on free ports, and the program's SimManager reading it.</summary>
-    static (XPlaneStandIn Xp, SimManager Sim) Fly(string mode = "xplane")
+    /// <summary>The X-Plane stand-in on free ports (its plugin bridge on the plugin's own port
+    /// only when asked), and the program's SimManager reading it.</summary>
+    static (XPlaneStandIn Xp, SimManager Sim) Fly(string mode = "xplane", bool bridge = false)
     {
         var s = Settings.Current;
         s.SimMode = mode; s.XPlanePort = FreePort(); s.XPlaneListenPort = FreePort();
-        var xp = XPlaneStandIn.Start(Script, s.XPlanePort);
+        var xp = XPlaneStandIn.Start(Script, s.XPlanePort, bridgePort: bridge ? XPlaneStandIn.BridgePort : FreePort());
         var sim = SimManager.Start();
         Assert.True(WaitFor(() => sim.Connected && sim.Last != null), "no connection to the X-Plane stand-in");
         return (xp, sim);
@@ -61,11 +62,22 @@ public class SimTests
 
             xp.Dispose();
             Assert.True(WaitFor(() => !sim.Connected && changes >= 1, 8), "the lost sim wasn't noticed");
-            xp = XPlaneStandIn.Start(Script, Settings.Current.XPlanePort);
+            xp = XPlaneStandIn.Start(Script, Settings.Current.XPlanePort, bridgePort: FreePort());
             sim.Reset();
             Assert.True(WaitFor(() => sim.Connected && changes >= 2), "no reconnection");
         }
         finally { sim.Stop(); xp.Dispose(); }
+    }
+
+    [Fact]
+    public void Fsuipc_mode_leaves_XPlane_alone()
+    {
+        var s = Settings.Current;
+        s.SimMode = "fsuipc"; s.XPlanePort = FreePort(); s.XPlaneListenPort = FreePort();
+        using var xp = XPlaneStandIn.Start(Script, s.XPlanePort, bridgePort: FreePort());
+        var sim = SimManager.Start();
+        try { Assert.False(WaitFor(() => sim.Connected, 3)); Assert.Equal(0, xp.Time); }
+        finally { sim.Stop(); }
     }
 
     [Fact]
@@ -87,7 +99,7 @@ public class SimTests
     [Fact]
     public void XPlaneTraffic_sends_the_store_and_reads_the_plugin_status()
     {
-        var (xp, sim) = Fly();
+        var (xp, sim) = Fly(bridge: true);
         Settings.Current.LiveTraffic = "all";
         var live = LiveClient.Start();
         var traffic = XPlaneTraffic.Start();
@@ -108,7 +120,7 @@ public class SimTests
     [Fact]
     public void Pushback_in_XPlane_runs_through_the_plugin()
     {
-        var (xp, sim) = Fly();
+        var (xp, sim) = Fly(bridge: true);
         try
         {
             Pushback.Current.Start(30, "straight", 4, 20);

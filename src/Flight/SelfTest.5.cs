@@ -532,9 +532,9 @@ namespace WelneRix.Flight
                 gate.Airline = "AZD";
                 gate.FlightDigits = "1";
                 gate.Cargo = false;
-                gate.AirlineClip = Mk("");
-                gate.DestClip = Mk("");
-                gate.Phrases["welcome"] = Mk("");
+                gate.AirlineClip = Mk("airline.mp3");
+                gate.DestClip = Mk("dest.mp3");
+                gate.Phrases["welcome"] = Mk("welcome.mp3");
                 gate.Digits['1'] = Mk("1.mp3");
                 string outside = Path.Combine(Path.GetTempPath(), "selvodor_gate_selftest.mp3");
                 File.WriteAllText(outside, "x");

@@ -31,7 +31,7 @@ public class SimData
     public double? TouchdownVsFpm { get; set; }
     /// <summary>The touchdown rate is the sim's final value for this landing.</summary>
     public bool TouchdownRefined { get; set; }
-    public double Gear { get; set; }                      // 0 up .. 1 down
+    public double Gear { get; set; } = 1;                 // 0 up .. 1 down (down unless the sim says)
     public double Flaps { get; set; }                     // 0 .. 1
     public int Lights { get; set; }                       // 1 nav, 2 beacon, 4 strobe, 8 landing, 16 taxi
     public double Com1Mhz { get; set; }                   // 0 when unknown

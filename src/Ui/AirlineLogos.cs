@@ -57,7 +57,7 @@ public static class AirlineLogos
         {
             // A resource missing from the pack may come back as null or as an exception; both end
             // as null.
-            var info = Application.GetResourceStream(new Uri("pack://application:,,,/WelneRix;component/" + path, UriKind.Absolute));
+            var info = Application.GetResourceStream(new Uri("/WelneRix;component/" + path, UriKind.Relative));
             if (info == null) return null;
             using var ms = new MemoryStream();
             info.Stream.CopyTo(ms);

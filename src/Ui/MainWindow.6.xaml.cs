@@ -84,6 +84,7 @@ public partial class MainWindow : Window
         AirlineThemes.Apply(AirlineThemes.SelvoDor);
         PilotText.Text = "";
         SetMenuEnabled(false);
+        UpdateInboxBadge();
         RoutesGrid.ItemsSource = null;
         PlanPanel.Visibility = Visibility.Collapsed;
         ShowView(LoginView);

@@ -212,7 +212,7 @@ public static class Relays
         }
         await Send(me.Ws, new JsonObject { ["t"] = "call_out", ["id"] = call.Id, ["to"] = peer!.Me }, me.Lock);
         await Send(peer.Ws, new JsonObject { ["t"] = "call_in", ["id"] = call.Id, ["from"] = me.Me, ["sub"] = me.Pilot, ["ring_s"] = RingSeconds }, peer.Lock);
-        _ = Task.Delay(RingSeconds * 1000).ContinueWith(_ => { if (!call.Up) End(call, "no_answer", $"{peer.Me} didn't answer."); });
+        _ = Task.Delay(RingSeconds * 1000).ContinueWith(_ => { if (!call.Up) _ = End(call, "no_answer", $"{peer.Me} didn't answer."); });
     }
 
     static async Task End(Call c, string why, string msg)

@@ -81,6 +81,7 @@ public static class StubServer
             ["arr"] = C(r["arr"]), ["arr_name"] = C(a?["name"]), ["arr_lat"] = C(a?["lat"]), ["arr_lon"] = C(a?["lon"]),
             ["distance_nm"] = ServerState.Nm((string?)r["dep"], (string?)r["arr"]), ["block_minutes"] = C(r["block_minutes"]),
             ["fleets"] = FleetsJson(r["fleets"]),
+            ["also_sold_as"] = ServerState.Strs(r["codeshares"]) is { Count: > 0 } cs ? string.Join(" / ", cs) : null,
         };
     }
 
@@ -143,6 +144,9 @@ public static class StubServer
 
     static bool Is(JsonNode? n, string? v) => string.Equals((string?)n, v, StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>The next charter's flight number (and callsign) for this charter airline.</summary>
+    static string CharterNumber(JsonObject ch) => $"{ch["icao_code"]}{900 + ServerState.Flights.Count(f => (bool?)f.Route["is_charter"] == true)}";
+
     static void MapPlanning(RouteGroupBuilder g)
     {
         On(g, "GET", "routes", c =>
@@ -199,7 +203,7 @@ public static class StubServer
                     : (bool?)ac["in_use"] == true ? $"{ac["registration"]} is in use." : null;
             if (error is not null) return new JsonObject { ["ok"] = false, ["error"] = error };
             var nm = ServerState.Nm(c.Q("dep"), c.Q("arr"));
-            var number = $"{ch!["icao_code"]}{900 + ServerState.Flights.Count(f => (bool?)f.Route["is_charter"] == true)}";
+            var number = CharterNumber(ch!);
             return new JsonObject
             {
                 ["ok"] = true, ["callsign"] = number, ["flight_number"] = number, ["arr_name"] = C(arr!["name"]), ["arr_lat"] = C(arr["lat"]), ["arr_lon"] = C(arr["lon"]),
@@ -318,11 +322,19 @@ public static class StubServer
             if (ServerState.AircraftById((int?)c.Body["aircraft_id"] ?? 0) is not { } ac) return Err(404, "Pick an aircraft for this flight.");
             if ((bool?)ac["in_use"] == true) return Err(409, $"{ac["registration"]} is in use.");
             ac["in_use"] = true; ac["in_use_by"] = c.User; ac.Remove("parked");
+            var charter = (bool?)route["is_charter"] == true ? ServerState.Find("charters", "airline", (string?)route["airline"]) : null;
+            var charterNumber = charter is null ? null : CharterNumber(charter);
             var f = ServerState.NewFlight();
             f.Pilot = c.User; f.Route = (JsonObject)route.DeepClone(); f.Aircraft = AircraftJson(ac, (string?)route["dep"]);
             f.Ofp = C(c.Body["ofp"]) as JsonObject; f.Sim = (string?)c.Body["sim"]; f.AircraftTitle = (string?)c.Body["aircraft_title"];
             f.Callsign = (string?)c.Body["callsign"] ?? (string?)route["callsign"];
             f.FlightNumber = (string?)route["flight_number"] ?? f.Callsign;
+            // A charter gets its flight number here; the plan carries only the airline's code as callsign.
+            if (charter is not null)
+            {
+                f.FlightNumber = charterNumber;
+                if (f.Callsign is null || Is(f.Callsign, (string?)charter["icao_code"])) f.Callsign = charterNumber;
+            }
             bool wet = (bool?)route["is_wet_lease"] == true;
             f.Airline = wet ? (string?)ac["airline"] : (string?)route["airline"];
             f.Lessee = wet ? ServerState.All("wet_lease").FirstOrDefault(l => (l["routes"] as JsonArray)!.Any(w => (int?)w!["id"] == (int?)route["wet_lease_route_id"])) : null;
@@ -418,18 +430,71 @@ public static class StubServer
                 ["crew"] = Arr(f.Crew.Select(C)), ["positions"] = f.Positions.Count,
             };
             foreach (var (k, v) in f.Pirep ?? new()) o[k] = C(v);
-            return new JsonObject
-            {
-                ["flight"] = o, ["payout"] = "none",
-                ["payout_note"] = f.Status == "completed" ? "this server works out no money" : "the flight isn't filed",
-            };
+            if (f.Status != "completed") return new JsonObject { ["flight"] = o, ["payout"] = "none", ["payout_note"] = "the flight isn't filed" };
+            o["reviews"] = Reviews(f);
+            return new JsonObject { ["flight"] = o, ["payout"] = "paid", ["econ"] = Econ(f) };
         });
-        On(g, "GET", "flights/{id}/manifest", c => ServerState.Flight(c.Id) is { } f && f.Member(c.User)
-            ? new JsonObject { ["passengers"] = new JsonArray(), ["final"] = f.Status == "completed", ["note"] = "This server keeps no passenger list." }
-            : Err(404, "No such flight."));
+        On(g, "GET", "flights/{id}/manifest", c => ServerState.Flight(c.Id) is { } f && f.Member(c.User) ? Manifest(f) : Err(404, "No such flight."));
         On(g, "GET", "flights/mine", c => Arr(Mine(c.User).Select(FlightRow)));
         On(g, "GET", "flights/completed", c => Arr(Mine(c.User).Where(f => f.Status == "completed").Take(int.Parse(c.Q("limit") ?? "100")).Select(FlightRow)));
         On(g, "GET", "logbook", c => Logbook(c.User));
+    }
+
+    /// <summary>The flight's passengers: as many as its OFP carries, each with a seat and a fare by distance.</summary>
+    static JsonObject Manifest(FlightRec f)
+    {
+        int pax = f.Cargo is null ? (int?)f.Ofp?["pax"] ?? 0 : 0;
+        var (first, last) = (ServerState.Strs(ServerState.Data["pax_names"]?["first"]), ServerState.Strs(ServerState.Data["pax_names"]?["last"]));
+        double fare = 40 + Math.Round(0.12 * (ServerState.Nm(f.Dep, f.Arr) ?? 0));
+        var list = Enumerable.Range(0, pax).Select(i =>
+        {
+            double paid = fare + i % 5 * 10, insurance = i % 4 == 0 ? 12 : 0;
+            return new JsonObject
+            {
+                ["n"] = i + 1, ["name"] = $"{first[i % first.Count]} {last[i * 7 % last.Count]}", ["seat"] = $"{i / 6 + 1}{"ABCDEF"[i % 6]}",
+                ["tier"] = i % 17 == 0 ? "gold" : i % 9 == 0 ? "silver" : i % 5 == 0 ? "bronze" : null,
+                ["class_label"] = "Economy", ["from"] = f.Dep, ["to"] = f.Arr, ["fare"] = paid, ["insurance"] = insurance, ["total"] = paid + insurance,
+            };
+        }).ToList();
+        int Tier(string t) => list.Count(p => (string?)p["tier"] == t);
+        return new JsonObject
+        {
+            ["passengers"] = Arr(list), ["final"] = f.Status == "completed", ["note"] = pax == 0 ? "No passengers on this flight." : null,
+            ["summary"] = new JsonObject
+            {
+                ["classes"] = new JsonObject { ["economy"] = pax }, ["connecting_n"] = 0, ["interline_n"] = 0,
+                ["tiers"] = new JsonObject { ["gold"] = Tier("gold"), ["silver"] = Tier("silver"), ["bronze"] = Tier("bronze") },
+                ["insurance_n"] = list.Count(p => (double)p["insurance"]! > 0), ["insurance_eur"] = list.Sum(p => (double)p["insurance"]!),
+                ["services_eur"] = 0, ["tier_premium"] = 0,
+            },
+        };
+    }
+
+    /// <summary>The filed flight's money: the passengers' fares (or the block hours of a wet lease), less fuel and fees, and the landing.</summary>
+    static JsonObject Econ(FlightRec f)
+    {
+        double Num(string k) => (double?)f.Pirep?[k] ?? 0;
+        var tickets = Manifest(f)["passengers"]!.AsArray().Sum(p => (double)p!["fare"]!);
+        var revenue = f.Lessee is not null ? new JsonArray(new JsonArray("ACMI block hours", Math.Round(Num("block_minutes") / 60 * 2500)))
+            : new JsonArray(new JsonArray("Tickets", tickets), new JsonArray("Cargo", Math.Round(((double?)f.Ofp?["cargo_kg"] ?? 0) * 0.5)));
+        var costs = f.Lessee is not null ? new JsonArray()
+            : new JsonArray(new JsonArray("Fuel", -Math.Round(Num("fuel_used_kg") * 0.9)), new JsonArray("Landing and handling", -(150 + 2.0 * ((int?)f.Aircraft["max_pax"] ?? 0))));
+        double rate = Num("landing_rate_fpm"), bonus = rate >= -200 ? 150 : rate < -600 ? -500 : 0;
+        double net = revenue.Sum(r => (double)r![1]!) + costs.Sum(r => (double)r![1]!) + bonus;
+        return new JsonObject
+        {
+            ["net"] = net, ["revenue"] = revenue, ["costs"] = costs,
+            ["landing"] = bonus == 0 ? null : new JsonArray(bonus > 0 ? "Smooth landing" : "Hard landing", bonus),
+        };
+    }
+
+    /// <summary>A few passengers' word on the filed flight, by how it landed and what it was flagged for.</summary>
+    static JsonArray Reviews(FlightRec f)
+    {
+        double rate = (double?)f.Pirep?["landing_rate_fpm"] ?? 0;
+        int stars = Math.Max(1, (rate >= -200 ? 5 : rate >= -400 ? 4 : rate >= -600 ? 3 : 2) - ((f.Pirep?["flags"] as JsonArray)?.Count ?? 0));
+        string text = stars >= 4 ? $"Smooth flight to {f.Arr}." : stars == 3 ? "Fine, but a firm landing." : "That landing hurt.";
+        return Arr(Manifest(f)["passengers"]!.AsArray().Take(3).Select(p => new JsonObject { ["name"] = C(p!["name"]), ["stars"] = stars, ["text"] = text }));
     }
 
     /// <summary>The pilot's logbook, added up from the filed flights.</summary>
@@ -464,13 +529,15 @@ public static class StubServer
         };
         return new JsonObject
         {
-            ["totals"] = totals,
+            ["pilot"] = PilotJson(ServerState.Pilot(user)!), ["totals"] = totals,
             ["by_type"] = Arr(fs.GroupBy(f => (string?)f.Aircraft["type_code"]).Select(gr => Group(gr, "type"))),
             ["by_airline"] = Arr(fs.GroupBy(f => f.Airline).Select(gr =>
             { var o = Group(gr, "airline"); o["name"] = C(ServerState.Find("airlines", "code", gr.Key)?["name"]); return o; })),
             ["flights"] = Arr(fs.Select(f => new JsonObject
             {
                 ["date"] = f.CompletedAt?.ToString("yyyy-MM-dd"), ["callsign"] = f.Callsign, ["dep"] = f.Dep, ["arr"] = (string?)f.Pirep?["arrival_icao"] ?? f.Arr,
+                ["flight_number"] = f.FlightNumber, ["airline"] = f.Airline, ["sim"] = f.Sim,
+                ["block_off"] = C(f.Pirep?["block_off"]), ["block_on"] = C(f.Pirep?["block_on"]), ["flight_minutes"] = C(f.Pirep?["flight_minutes"]), ["distance_nm"] = C(f.Pirep?["distance_nm"]),
                 ["type_code"] = C(f.Aircraft["type_code"]), ["registration"] = C(f.Aircraft["registration"]), ["block_minutes"] = Bm(f),
                 ["role"] = Role(f), ["on_behalf"] = f.OnBehalf, ["landing_rate_fpm"] = Lr(f), ["landings"] = Lr(f) is null ? 0 : 1,
             })),

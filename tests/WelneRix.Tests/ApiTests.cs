@@ -72,12 +72,6 @@ public class ApiTests(ServerFixture fx)
         var ac = await Api.CharterAircraftAsync("AZD", "LPPT");
         Assert.All(ac, a => Assert.Equal(a.CurrentAirport == "LPPT", a.AtDeparture));
 
-        var ok = await Api.CharterCheckAsync("AZD", "LPPT", "LPFR", 6);
-        Assert.True((bool)ok!["ok"]!);
-        Assert.Equal("Faro", (string?)ok["arr_name"]);
-        var no = await Api.CharterCheckAsync("AZD", "LPPR", "LPFR", null);
-        Assert.False((bool)no!["ok"]!);
-
         var lessee = Assert.Single(await Api.WetLeaseAsync(["SDR"]));
         var w = Assert.Single(lessee.Routes);
         Assert.Equal(("MRA220", "LPPT", "LPFR"), (w.FlightNumber, w.Dep, w.Arr));

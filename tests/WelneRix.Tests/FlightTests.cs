@@ -119,7 +119,8 @@ public class FlightSessionTests(ServerFixture fx)
     {
         var set = Settings.Current;
         set.SimMode = "xplane"; set.XPlanePort = FreePort(); set.XPlaneListenPort = FreePort();
-        var xp = XPlaneStub.XPlaneStandIn.Start(Path.Combine(AppContext.BaseDirectory, "sample-flight.txt"), set.XPlanePort);
+        var xp = XPlaneStub.XPlaneStandIn.Start(Path.Combine(AppContext.BaseDirectory, "sample-flight.txt"), set.XPlanePort,
+            bridgePort: FreePort());                       // the plugin bridge isn't used here
         var sim = SimManager.Start();
         try
         {

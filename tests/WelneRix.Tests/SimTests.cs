@@ -76,7 +76,7 @@ public class SimTests
         s.SimMode = "fsuipc"; s.XPlanePort = FreePort(); s.XPlaneListenPort = FreePort();
         using var xp = XPlaneStandIn.Start(Script, s.XPlanePort, bridgePort: FreePort());
         var sim = SimManager.Start();
-        try { Assert.False(WaitFor(() => sim.Connected, 3)); Assert.Equal(0, xp.Time); }
+        try { Assert.False(WaitFor(() => sim.Connected, 1)); Assert.Equal(0, xp.Time); }   // the first try comes at once
         finally { sim.Stop(); }
     }
 

@@ -249,9 +249,12 @@ public static partial class Api
 
     // ---------------------------------------------------------------- reports
 
-    /// <summary>Sends logs or a crash report; true when the server took it.</summary>
-    public static async Task<bool> SendReportAsync(string kind, string text) =>
-        (bool?)(await Post("reports", new { kind, text, client_version = Program.Version }))?["ok"] != false;
+    /// <summary>Sends logs or a crash report; true when the server took it, false when it wasn't delivered.</summary>
+    public static async Task<bool> SendReportAsync(string kind, string text)
+    {
+        try { return (bool?)(await Post("reports", new { kind, text, client_version = Program.Version }))?["ok"] != false; }
+        catch (ApiException) { return false; }
+    }
 }
 
 /// <summary>One airport on the network map.</summary>

@@ -268,6 +268,9 @@ h2{{font-size:12pt;margin:18px 0 8px;font-weight:600;color:var(--brand);break-af
     /// Whole hours with a thousands separator, then rounded minutes. For example, 125 min gives
     /// "2:05" and 61,000 min gives "1,016:40".
     /// </summary>
-    private static string Hrs(double minutes) =>
-        $"{(int)(minutes / 60):#,0}:{(int)Math.Round(minutes % 60):00}";
+    private static string Hrs(double minutes)
+    {
+        var m = (long)Math.Round(minutes);
+        return $"{m / 60:#,0}:{m % 60:00}";
+    }
 }

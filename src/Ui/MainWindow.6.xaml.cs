@@ -81,6 +81,8 @@ public partial class MainWindow : Window
         Settings.Current.SetToken(null);
         _pilot = null;
         _group = null;
+        _logbook = null;
+        _historyLoaded = false;
         AirlineThemes.Apply(AirlineThemes.SelvoDor);
         PilotText.Text = "";
         SetMenuEnabled(false);

@@ -138,6 +138,8 @@ internal sealed class Snow
         _canvas.Children.Clear();
         _flakes.Clear();
         if (!on) { _tick.Stop(); return; }
+        // Laid out first, so the flakes spread over the canvas's real size rather than 0 x 0.
+        _canvas.UpdateLayout();
         for (int i = 0; i < 80; i++)
         {
             double size = 2 + _rnd.NextDouble() * 4;

@@ -34,6 +34,7 @@ public static class ServerState
     public static readonly List<FlightRec> Flights = new();
     public static readonly List<JsonObject> Invites = new();              // {invite_id, flight_id, from, to, role, status, expires}
     public static readonly List<JsonObject> Reports = new();              // {username, kind, text}
+    public static readonly Dictionary<string, JsonObject> Plans = new();  // username -> plan of the latest booking call, for SimBrief's fetch
     private static int _nextFlight = 1000, _nextInvite = 1, _nextAction = 1;
 
     public static JsonObject Load(string name)

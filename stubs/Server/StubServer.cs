@@ -1,6 +1,7 @@
 // Stand-in for the airline's back-end server (see README): a plain ASP.NET Core app on 127.0.0.1 that
 // answers every HTTP call of the program's Api class from the in-memory ServerState, serves the audio
-// media and SimBrief's OFP fetch (from simbrief-ofp.json), and hosts the two WebSocket relays (Relays.cs).
+// media and SimBrief's OFP fetch (the pilot's latest booked plan over simbrief-ofp.json), and hosts the two
+// WebSocket relays (Relays.cs).
 // Start: dotnet run --project stubs/Server -- --urls http://127.0.0.1:5080
 using System.Text.Json.Nodes;
 
@@ -31,12 +32,39 @@ public static class StubServer
         {
             var id = ctx.Request.Query["userid"].FirstOrDefault() ?? ctx.Request.Query["username"].FirstOrDefault();
             lock (ServerState.Gate)
-                if (!ServerState.All("pilots").Any(p => ServerState.Strs(p["simbrief"]).Contains(id ?? "", StringComparer.OrdinalIgnoreCase)))
-                    return Results.Json(new JsonObject { ["fetch"] = new JsonObject { ["status"] = "Error: Unknown UserID" } }, statusCode: 400);
-            return Results.Json(ServerState.Load("simbrief-ofp.json"));
+            {
+                var pilot = ServerState.All("pilots").FirstOrDefault(p => ServerState.Strs(p["simbrief"]).Contains(id ?? "", StringComparer.OrdinalIgnoreCase));
+                if (pilot is null) return Results.Json(new JsonObject { ["fetch"] = new JsonObject { ["status"] = "Error: Unknown UserID" } }, statusCode: 400);
+                if (!ServerState.Plans.TryGetValue((string)pilot["username"]!, out var plan))
+                    return Results.Json(new JsonObject { ["fetch"] = new JsonObject { ["status"] = "Error: No flight plan on file for the specified User ID" } }, statusCode: 400);
+                return Results.Json(Ofp(plan, id!));
+            }
         });
         Relays.Map(app, ServerState.PilotOfToken);
         return app;
+    }
+
+    /// <summary>The OFP SimBrief would generate from this plan: simbrief-ofp.json with the plan's airports, aircraft, flight and passengers, generated now.</summary>
+    static JsonObject Ofp(JsonObject plan, string id)
+    {
+        var ofp = ServerState.Load("simbrief-ofp.json");
+        ofp.Remove("_about");
+        ofp["fetch"]!["userid"] = id;
+        ofp["params"]!["time_generated"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+        foreach (var (key, icao) in new[] { ("origin", (string?)plan["dep"]), ("destination", (string?)plan["arr"]) })
+        {
+            var a = ServerState.Airport(icao);
+            foreach (var (field, value) in new[] { ("icao_code", icao), ("pos_lat", $"{a?["lat"]}"), ("pos_long", $"{a?["lon"]}"), ("elevation", $"{a?["elev_ft"]}") })
+                ofp[key]![field] = value;
+        }
+        var fn = (string?)plan["flight_number"] ?? "";
+        var airline = (string?)plan["airline"] ?? "";
+        ofp["general"]!["icao_airline"] = airline;
+        ofp["general"]!["flight_number"] = fn.StartsWith(airline) ? fn[airline.Length..] : fn;
+        (ofp["aircraft"]!["icaocode"], ofp["aircraft"]!["name"], ofp["aircraft"]!["reg"]) = (C(plan["type_code"]), C(plan["type_name"]), C(plan["registration"]));
+        ofp["atc"]!["callsign"] = C(plan["callsign"]);
+        foreach (var key in new[] { "pax_count", "bag_count" }) ofp["weights"]![key] = $"{plan["pax"] ?? 0}";
+        return ofp;
     }
 
     // ---------------------------------------------------------------- plumbing
@@ -261,14 +289,27 @@ public static class StubServer
         {
             var r = ServerState.Find("routes", "id", c.Q("route_id"));
             var ac = ServerState.AircraftById(int.Parse(c.Q("aircraft_id") ?? "0"));
+            var (dep, arr) = (c.Q("dep") ?? (string?)r?["dep"], c.Q("arr") ?? (string?)r?["arr"]);
+            // A charter or wet lease comes with route_id 0; its flight number is the wet-lease route's, if any.
+            var fr = r ?? ServerState.All("wet_lease").SelectMany(w => (w["routes"] as JsonArray ?? new()).OfType<JsonObject>())
+                .FirstOrDefault(w => (string?)w["dep"] == dep && (string?)w["arr"] == arr);
+            var fleet = ServerState.Fleet((int?)ac?["fleet_id"]);
+            // The plan SimBrief's fetch answers with, passengers added below when this aircraft carries them.
+            var plan = ServerState.Plans[c.User] = new JsonObject
+            {
+                ["airline"] = c.Q("airline") ?? C(r?["airline"]), ["flight_number"] = C(fr?["flight_number"]),
+                ["callsign"] = C(r?["callsign"]) ?? C(fr?["flight_number"]) ?? c.Q("airline"), ["dep"] = dep, ["arr"] = arr,
+                ["type_code"] = C(fleet?["type_code"]), ["type_name"] = C(fleet?["name"]), ["registration"] = C(ac?["registration"]),
+            };
             if (ac is null || (int?)ac["max_pax"] is not int seats) return Err(404, "No passenger booking for this aircraft.");
             // Load factor from the route and aircraft, so the same pair always books the same.
             var load = 0.55 + ((int)(r?["id"] ?? 0) * 37 + (int)ac["id"]! * 11) % 40 / 100.0;
+            plan["pax"] = (int)Math.Round(seats * load);
             return new JsonObject
             {
                 ["booking"] = new JsonObject
                 {
-                    ["pax"] = (int)Math.Round(seats * load), ["seats"] = seats, ["load"] = load,
+                    ["pax"] = C(plan["pax"]), ["seats"] = seats, ["load"] = load,
                     ["label"] = load >= 0.85 ? "Busy" : load >= 0.7 ? "Steady" : "Quiet", ["reasons"] = new JsonArray(),
                 },
                 ["codeshares"] = C(r?["codeshares"]) ?? new JsonArray(),

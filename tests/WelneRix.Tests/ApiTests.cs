@@ -28,7 +28,11 @@ public class ApiTests(ServerFixture fx)
     {
         var url = Environment.GetEnvironmentVariable("WELNERIX_API_URL");
         Environment.SetEnvironmentVariable("WELNERIX_API_URL", "http://127.0.0.1:1/api/v2/");
-        try { Assert.True((await Assert.ThrowsAsync<ApiException>(Api.ConfigAsync)).IsOffline); }
+        try
+        {
+            Assert.True((await Assert.ThrowsAsync<ApiException>(Api.ConfigAsync)).IsOffline);
+            Assert.False(await Api.SendReportAsync("logs", "log lines"));   // not delivered, so the pilot is told to try again
+        }
         finally { Environment.SetEnvironmentVariable("WELNERIX_API_URL", url); }
     }
 
@@ -101,15 +105,28 @@ public class ApiTests(ServerFixture fx)
     }
 
     [Fact]
-    public async Task SimBriefOfp()
+    public async Task SimBriefOfpIsTheLatestBookedPlan()
     {
-        var ofp = await SimBrief.FetchLatestAsync("123456", quiet: true);
-        Assert.Equal(("LPPT", "LPPR", "LPFR"), (ofp.Origin, ofp.Destination, ofp.Alternate));
-        Assert.Equal(("03", "17", "NAKO1N", "ABUL1G"), (ofp.DepRunway, ofp.ArrRunway, ofp.Sid, ofp.Star));
-        Assert.Equal(new[] { "NAKOS", "LIMPO", "ABULO", "LPPR" }, ofp.Fixes!.Select(f => f.Ident));
-        Assert.Equal((150, 1200.0, "SDR101", 33000), (ofp.Pax, ofp.CargoKg, ofp.Callsign, ofp.CruiseAltFt));
         var e = await Assert.ThrowsAsync<InvalidOperationException>(() => SimBrief.FetchLatestAsync("999", quiet: true));
         Assert.Equal("SimBrief: Error: Unknown UserID", e.Message);
+        e = await Assert.ThrowsAsync<InvalidOperationException>(() => SimBrief.FetchLatestAsync("654321", quiet: true));
+        Assert.StartsWith("SimBrief: Error: No flight plan", e.Message);   // SMU0002 has planned nothing
+
+        await fx.SignInAsync();
+        foreach (var (fn, reg, arr, type, pax) in new[] { ("SDR101", "CS-SDA", "LPPR", "A320", true), ("AZD310", "CS-AZA", "LEMD", "B738", true), ("AZD310", "CS-AZF", "LEMD", "B77F", false) })
+        {
+            var since = DateTime.UtcNow.AddMinutes(-1);   // as the planner's automatic pick-up takes it
+            var route = (await Api.RoutesAsync("LPPT", fn[..3], fn)).Routes.Single();
+            var ac = (await Api.RouteAircraftAsync(route.Id)).First(a => a.Registration == reg);
+            var booked = await Api.BookingAsync(route, ac.Id);
+            var ofp = await SimBrief.FetchLatestAsync("alexpilot", quiet: true);
+            Assert.Equal(("LPPT", arr, type, reg, fn, fn), (ofp.Origin, ofp.Destination, ofp.AircraftIcao, ofp.Registration, ofp.FlightNumber, ofp.Callsign));
+            Assert.True(ofp.GeneratedAt >= since);
+            Assert.Equal(pax, booked?.Booking is not null);
+            Assert.Equal(booked?.Booking?.Pax ?? 0, ofp.Pax);
+            Assert.True(Booking.OfpMatches(ofp.Pax, booked?.Booking));
+            Assert.Equal(("LPFR", "03", "NAKO1N", 33000), (ofp.Alternate, ofp.DepRunway, ofp.Sid, ofp.CruiseAltFt));
+        }
     }
 
     [Fact]

@@ -128,6 +128,7 @@ public class FlightSessionTests(ServerFixture fx)
             await fx.SignInAsync();
             var route = (await Api.RoutesAsync("LPPT", "SDR", "SDR101")).Routes[0];
             var ac = (await Api.RouteAircraftAsync(route.Id)).First(a => a.Registration == "CS-SDA");
+            await Api.BookingAsync(route, ac.Id);             // SimBrief's OFP is the booked plan
             var ofp = await SimBrief.FetchLatestAsync("123456");
             xp.Seek(0);                                    // parked at the gate for the first 10 s
             await job(xp, route, ac, ofp);

@@ -677,7 +677,7 @@ namespace WelneRix.Audio
                         _preboard = _preboardTotal > 0;
                         if (!_preboard) BeginBoardingPhase();
                     }
-                    else { Play(1); _done[2] = true; if (!cargoLoad && !_pack.Cargo) Manifest(); }
+                    else { if (cargoLoad) _done[1] = true; else Play(1); _done[2] = true; if (!cargoLoad && !_pack.Cargo) Manifest(); }
                     return;
                 }
 

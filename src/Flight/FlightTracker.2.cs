@@ -232,7 +232,8 @@ public class FlightTracker
                     // Approach only exits through a go-around, which needs sustained climb above
                     // 1000 ft AGL for 10 s. The other airborne transitions are not checked in this
                     // phase.
-                    if (d.VsFpm > 500 && d.AglFt > 1000 && Hold(Phase.Climb, t, 10)) SetPhase(Phase.Climb, t, "Go-around");
+                    if (d.VsFpm > 500 && d.AglFt > 1000) { if (Hold(Phase.Climb, t, 10)) SetPhase(Phase.Climb, t, "Go-around"); }
+                    else _candidateSince = null;
                     break;
                 }
                 // The 3-minute guard keeps the initial climb from being read as an approach.
@@ -467,5 +468,5 @@ public class FlightTracker
         lock (_gate) return JsonSerializer.Serialize(S);
     }
 
-    internal static string? jp(DateTime? x) => x == null ? null : x.Value.ToString("yyyy-MM-ddTHH:mm:ssZ");
+    internal static string? jp(DateTime? x) => x == null ? null : x.Value.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Serialization;
 
 namespace WelneRix.Flight;
@@ -67,7 +68,7 @@ public class PositionPoint
         new()
         {
             ["seq"] = Seq,
-            ["t"] = T.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            ["t"] = T.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
             ["lat"] = Math.Round(Lat, 6),
             ["lon"] = Math.Round(Lon, 6),
             ["alt_ft"] = Math.Round(AltFt),

@@ -110,9 +110,11 @@ public class CallClient
         var id = CallId;
         if (State == CallState.Idle) return;
         if (id != null) await Send(new { t = "call_hangup", id = (int)id });
+        else _dialCancelled = State == CallState.Dialing;   // no id yet: its call_out is hung up when it comes
         // The message is picked before EndLocal resets State to Idle.
         EndLocal(State == CallState.Up ? "Call ended." : "Call cancelled.");
     }
+    private bool _dialCancelled;   // hung up while dialing, before the server gave the call an id
 
     // --- Push-to-talk -------------------------------------------------
 
@@ -204,6 +206,8 @@ public class CallClient
                 break;
 
             case "call_out":
+                // A call already cancelled while dialing is hung up instead of ringing again.
+                if (_dialCancelled) { _dialCancelled = false; if (id is int gone) _ = Send(new { t = "call_hangup", id = gone }); return; }
                 CallId = id;
                 SetState(CallState.RingingOut, Str(m, "to"), "");
                 StartRinger("RINGOUT");
@@ -239,7 +243,7 @@ public class CallClient
                     Log.Info("Call ended: " + why);
                     EndLocal(Str(m, "msg"));
                 }
-                else if (id == null) SetNotice(Str(m, "msg"));
+                else if (id == null) { _dialCancelled = false; SetNotice(Str(m, "msg")); }
                 else { var why = Str(m, "why"); Log.Info("Call ended: " + why); EndLocal(Str(m, "msg")); }
                 break;
 
@@ -355,6 +359,7 @@ public class CallClient
             Connected = false;
             // A call can't outlive its socket.
             if (State != CallState.Idle) EndLocal("The call dropped (connection lost).");
+            _dialCancelled = false;   // nor can a cancelled dial's call_out
             Changed?.Invoke();
             if (ct.IsCancellationRequested) break;
             if (Wanted) Status = $"Reconnecting in {backoff} s";

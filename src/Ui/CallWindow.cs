@@ -32,6 +32,7 @@ public class CallWindow : Window
     private readonly TextBlock _title, _sub, _status, _hint, _rx, _tx;
     private readonly StackPanel _dialRow, _ringRow, _upRow;
     private readonly System.Windows.Threading.DispatcherTimer _tick = new() { Interval = TimeSpan.FromMilliseconds(250) };
+    private CallState? _lastState;
 
     private CallWindow()
     {
@@ -220,8 +221,9 @@ public class CallWindow : Window
                 : $"Push-to-talk: {ways}. Hold it while you talk, like a radio.";
 
         // Prefill the last one called, almost always who you want.
-        if (s == CallState.Idle && string.IsNullOrEmpty(_to.Text) && !string.IsNullOrEmpty(cc.LastPeer))
+        if (s == CallState.Idle && _lastState != CallState.Idle && string.IsNullOrEmpty(_to.Text) && !string.IsNullOrEmpty(cc.LastPeer))
             _to.Text = cc.LastPeer;
+        _lastState = s;
     }
 
     private static CallWindow Get() => _open ??= new CallWindow();

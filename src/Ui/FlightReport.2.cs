@@ -236,7 +236,7 @@ public class FlightReport
         // Stored crew are {username, name, role} objects (flight_crew);
         // anything else still works as plain text.
         if (f["crew"] is JsonArray crew)
-            r.Crew = crew.Select(c => $"{Str(c?["username"])}"
+            r.Crew = crew.Select(c => c is not JsonObject ? Str(c) ?? "" : $"{Str(c?["username"])}"
                 + (string.IsNullOrEmpty(Str(c?["name"])) ? "" : $" ({Str(c?["name"])})")
                 + (string.IsNullOrEmpty(Str(c?["role"])) ? "" : $" · {Str(c?["role"])}")).ToList();
         // Events whose text is missing or empty are dropped; a missing or unparsable "t" keeps the

@@ -195,6 +195,7 @@ public partial class MainWindow
             s.MyRole = crew.FirstOrDefault(c => string.Equals(c.Username, _pilot?.Username, StringComparison.OrdinalIgnoreCase))?.Role;
         }
         catch (ApiException ex) { MessageBox.Show(this, Sentence(ex.Message), "SelvoDor ACARS"); }
+        catch (Exception ex) { MessageBox.Show(this, ex.Message, "SelvoDor ACARS"); }
         finally { UpdateCrewBar(); }
     }
 
@@ -216,7 +217,8 @@ public partial class MainWindow
             _crewKey = _crewLine = null;
         }
         catch (ApiException ex) { MessageBox.Show(this, Sentence(ex.Message), "SelvoDor ACARS"); }
-        // Runs after a successful leave and after an ApiException.
+        catch (Exception ex) { MessageBox.Show(this, ex.Message, "SelvoDor ACARS"); }
+        // Runs after a successful leave and after any caught exception.
         UpdateCrewBar();
     }
 

@@ -117,8 +117,8 @@ public partial class MainWindow
         // Re-binding clears the selection, so the previous airline is kept by matching its code,
         // falling back to the first entry.
         CharterAirlineBox.SelectedItem = _charters.FirstOrDefault(c => c.Airline == keep?.Airline) ?? _charters.FirstOrDefault();
-        // The fee shown is always the first airline's fee, whichever airline is selected.
-        var fee = _charters.FirstOrDefault()?.FeeEur ?? 0;
+        // The fee shown is the selected airline's fee.
+        var fee = (CharterAirlineBox.SelectedItem as CharterAirline)?.FeeEur ?? 0;
         CharterInfo.Text = "Pick where you leave from, type any airport in range and press Plan charter. " +
                            $"The flight earns like any other; the airline pays a EUR {fee:N0} charter fee once it's accepted.";
     }

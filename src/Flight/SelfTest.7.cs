@@ -325,7 +325,7 @@ public static class SelfTest
                 var fleet = System.Text.Json.JsonSerializer.Deserialize<List<AircraftInfo>>(
                     "[{\"id\":1,\"registration\":\"N101EA\",\"type_code\":\"BCS3\",\"tech_state\":\"deferred\"," +
                     "\"defects\":[{\"code\":\"22-04\",\"category\":\"C\",\"title\":\"Autothrottle inoperative\",\"due_at\":\"" +
-                    DateTime.UtcNow.AddDays(9.5).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",\"status\":\"open\"}]}," +
+                    DateTime.UtcNow.AddDays(9.5).ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture) + "\",\"status\":\"open\"}]}," +
                     "{\"id\":2,\"registration\":\"N102EA\",\"type_code\":\"BCS3\",\"tech_state\":\"grounded\"," +
                     "\"defects\":[{\"code\":\"AOG\",\"category\":\"AOG\",\"title\":\"Severe hard landing\"}]}]", jso)!;
                 Check(fleet.Count == 2 && fleet[0].Display.EndsWith("(MEL x1)") && !fleet[0].Unavailable

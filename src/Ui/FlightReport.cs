@@ -200,7 +200,7 @@ public class FlightReport
             r.Flags = fl.Select(Str).Where(x => !string.IsNullOrEmpty(x)).Select(x => x!).ToList();
 
         if (f["crew"] is JsonArray crew)
-            r.Crew = crew.Select(c => $"{Str(c?["username"])}" +
+            r.Crew = crew.Select(c => c is not JsonObject ? Str(c) ?? "" : $"{Str(c?["username"])}" +
                 (string.IsNullOrEmpty(Str(c?["name"])) ? "" : $" ({Str(c?["name"])})") +
                 (string.IsNullOrEmpty(Str(c?["role"])) ? "" : $" · {Str(c?["role"])}")).ToList();
         // A missing text becomes "", and such events are dropped, so every kept event has text.

@@ -411,7 +411,8 @@ public partial class MainWindow
             string? when = DateTime.TryParse(StrOf(last["completed_at"]), System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var done)
                 ? done.ToLocalTime().ToString("d MMM, HH:mm") : null;
-            var crew = f["crew"] as JsonArray ?? new JsonArray();
+            // A plain-text crew entry is read as that pilot's username.
+            var crew = (f["crew"] as JsonArray ?? new JsonArray()).Select(c => c is JsonObject ? c : new JsonObject { ["username"] = StrOf(c) }).ToList();
             var meOn = crew.FirstOrDefault(c => string.Equals(StrOf(c?["username"]), _pilot?.Username, StringComparison.OrdinalIgnoreCase));
             var withYou = crew.Where(c => !string.Equals(StrOf(c?["username"]), _pilot?.Username, StringComparison.OrdinalIgnoreCase)).Select(c => StrOf(c?["username"])).ToList();
             // The role and other crew are shown only for a shared flight the pilot was on. A solo

@@ -372,8 +372,8 @@ public partial class MainWindow : Window
         var keep = CharterAirlineBox.SelectedItem as CharterAirline;
         CharterAirlineBox.ItemsSource = _charters;
         CharterAirlineBox.SelectedItem = _charters.FirstOrDefault(c => c.Airline == keep?.Airline) ?? _charters.FirstOrDefault();
-        // The fee shown comes from the first charter airline only, and is 0 if there is none.
-        var fee = _charters.FirstOrDefault()?.FeeEur ?? 0;
+        // The fee shown is the selected airline's, and is 0 if there is none.
+        var fee = (CharterAirlineBox.SelectedItem as CharterAirline)?.FeeEur ?? 0;
         CharterInfo.Text = $"Pick where you leave from, type any airport in range and press Plan charter. "
                          + $"The flight earns like any other; the airline pays a EUR {fee:N0} charter fee once it's accepted.";
     }

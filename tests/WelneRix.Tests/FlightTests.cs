@@ -50,6 +50,9 @@ public class FlightTrackerTests
             .Set(d => d.VsFpm = 0).Step(120)
             .Set(d => { d.VsFpm = -1500; d.GsKt = 250; }).Step(700)
             .Set(d => { d.VsFpm = -700; d.GsKt = 140; });
+        // Two brief climbs on the approach, 15 s apart, are no go-around.
+        while (a.D.AglFt > 2500) a.Step(1);
+        a.Set(d => d.VsFpm = 600).Step(3).Set(d => d.VsFpm = -700).Step(12).Set(d => d.VsFpm = 600).Step(1).Set(d => d.VsFpm = -700);
         // Down to the runway, touchdown at -150 fpm and 1.3 G, one short bounce, taxi in, park and shut down.
         while (a.D.AltFt > 90) a.Step(1);
         a.Set(d => { d.OnGround = true; d.AltFt = 83; d.AglFt = 0; d.VsFpm = 0; d.TouchdownVsFpm = -150; d.GForce = 1.3; }).Step(1)
@@ -71,6 +74,15 @@ public class FlightTrackerTests
         var pirep = JsonSerializer.Serialize(tr.BuildPirep("xplane"), Api.Json);
         Assert.Contains("\"parked\":{\"lat\":", pirep);
         Assert.Contains("\"arrival_icao\":\"EGLL\"", pirep);
+        // On a PC with a Buddhist-calendar culture the times still go out as ISO UTC.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("th-TH");
+        try
+        {
+            Assert.Matches("\"block_off\":\"2026-05-01T08:\\d\\d:\\d\\dZ\"", JsonSerializer.Serialize(tr.BuildPirep("xplane"), Api.Json));
+            Assert.Equal("2026-05-01T08:00:00Z", new PositionPoint { T = new Ac().D.T }.ForServer()["t"]);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
 
         // Parked far from the destination: no auto-file and no parked spot.
         var away = Feed(a, 10);

@@ -135,6 +135,13 @@ public class LiveTests(ServerFixture fx) : IAsyncLifetime
             a.Hangup().Wait();
             Until(() => b.State == CallState.Idle, "hung up");
             Assert.Equal(("Call ended.", "SDR11 hung up.", "SDR11"), (a.Notice, b.Notice, b.LastPeer));
+
+            // Cancelled while still dialing: the relay's call_out is hung up, so the far end stops ringing.
+            var dial = a.Dial("SDR12");
+            a.Hangup().Wait();
+            dial.Wait();
+            Until(() => rang == 2 && b.State == CallState.Idle, "the cancelled call stops ringing");
+            Assert.Equal((CallState.Idle, "Call cancelled."), (a.State, a.Notice));
         }
         finally { a.Stop(); b.Stop(); }
     }

@@ -41,12 +41,13 @@ public class FlightReportTests(ServerFixture fx)
     {
         Assert.Throws<InvalidOperationException>(() => FlightReport.FromSummary(JsonNode.Parse("""{"payout":"none"}""")));
         var r = FlightReport.FromSummary(JsonNode.Parse("""
-            {"flight":{"id":"7","callsign":"SDR9","bounces":3.9,"block_minutes":"61.5","block_on":"2026-05-01T10:00:00+02:00","takeoff":"soon"}}
+            {"flight":{"id":"7","callsign":"SDR9","bounces":3.9,"block_minutes":"61.5","block_on":"2026-05-01T10:00:00+02:00","takeoff":"soon","crew":["SMU0002"]}}
             """));
         Assert.Equal((7, "SDR9", 3, 61.5), (r.FlightId, r.Title, r.Bounces, r.BlockMinutes));
         Assert.Equal(new DateTime(2026, 5, 1, 8, 0, 0, DateTimeKind.Utc), r.BlockOn);
         Assert.Null(r.Takeoff);
         Assert.Null(r.PausedSeconds);
+        Assert.Equal(["SMU0002"], r.Crew);
     }
 
     [Fact]

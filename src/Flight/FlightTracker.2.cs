@@ -403,10 +403,10 @@ public class FlightTracker
             ["client_version"] = Program.Version,
             ["sim"] = simKey,
             ["aircraft_title"] = S.AircraftTitle,
-            ["block_off"] = jp(S.BlockOff),
-            ["takeoff"] = jp(S.Takeoff),
-            ["landing"] = jp(S.Landing),
-            ["block_on"] = jp(S.BlockOn),
+            ["block_off"] = IsoUtc(S.BlockOff),
+            ["takeoff"] = IsoUtc(S.Takeoff),
+            ["landing"] = IsoUtc(S.Landing),
+            ["block_on"] = IsoUtc(S.BlockOn),
             ["landing_rate_fpm"] = S.LandingRateFpm,
             ["landing_g"] = S.LandingG != null ? Math.Round(S.LandingG.Value, 2) : null,
             ["bounces"] = S.Bounces,
@@ -421,8 +421,8 @@ public class FlightTracker
             ["block_minutes"] = S.BlockOff != null && S.BlockOn != null ? Math.Round((S.BlockOn.Value - S.BlockOff.Value).TotalMinutes, 1) : null,
             ["flight_minutes"] = S.Takeoff != null && S.Landing != null ? Math.Round((S.Landing.Value - S.Takeoff.Value).TotalMinutes, 1) : null,
             ["flags"] = flags,
-            ["events"] = S.Events.Select(e => new Dictionary<string, object?> { ["t"] = jp(e.T), ["text"] = e.Text })
-                .Append(new Dictionary<string, object?> { ["t"] = jp(DateTime.UtcNow), ["text"] = $"Paused {S.PausedSeconds / 60:0} min in total" })
+            ["events"] = S.Events.Select(e => new Dictionary<string, object?> { ["t"] = IsoUtc(e.T), ["text"] = e.Text })
+                .Append(new Dictionary<string, object?> { ["t"] = IsoUtc(DateTime.UtcNow), ["text"] = $"Paused {S.PausedSeconds / 60:0} min in total" })
                 .ToList()
         };
     }
@@ -468,5 +468,5 @@ public class FlightTracker
         lock (_gate) return JsonSerializer.Serialize(S);
     }
 
-    internal static string? jp(DateTime? x) => x == null ? null : x.Value.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
+    internal static string? IsoUtc(DateTime? x) => x == null ? null : x.Value.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -76,9 +76,9 @@ public partial class MainWindow : Window
         var baseCallsign = RadioCallsign(route.Airline);
         string? groundTip = baseCallsign != null ? $"Virtual airline callsign is {baseCallsign}" : null;
 
-        var (planUnits, planWeight) = ChosenLoad();
+        var (pax, cargo) = ChosenLoad();
         _planUrl = SimBrief.DispatchUrl(route, AircraftBox.SelectedItem as AircraftInfo, _pilot?.Name, groundTip,
-            planUnits, planWeight, CargoUnits, callsignOverride);
+            pax, cargo, CargoUnits, callsignOverride);
         _planRoute = route;
         // The start is set one minute back, so planning at 10:05:00 UTC gives 10:04:00.
         _planSince = DateTime.UtcNow.AddMinutes(-1);

@@ -92,7 +92,7 @@ public partial class MainWindow : Window
 
     /// <summary>What will actually be loaded (booked pax override, freighters none),
     /// after clamping to the aircraft's operating limits.</summary>
-    private (int? Pax, double? CargoKg) ChosenLoad()
+    private (int? Pax, double? Cargo) ChosenLoad()
     {
         var ac = AircraftBox.SelectedItem as AircraftInfo;
         // Blank or non-integer text gives null, meaning no load is set.

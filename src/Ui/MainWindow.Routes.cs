@@ -213,7 +213,7 @@ public partial class MainWindow
 
     /// <summary>The load typed in the boxes, capped at the aircraft's limits.
     /// Blank or unparseable boxes give null.</summary>
-    private (int? Pax, double? CargoKg) ChosenLoad()
+    private (int? Pax, double? Cargo) ChosenLoad()
     {
         var ac = AircraftBox.SelectedItem as AircraftInfo;
         int? pax = int.TryParse(PaxBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var p)
@@ -261,7 +261,7 @@ public partial class MainWindow
             _pilot?.Name,
             radio != null ? "Virtual airline callsign is " + radio : null,
             load.Pax,
-            load.CargoKg,
+            load.Cargo,
             CargoUnits);
         _planRoute = route;
         // Back-dated by a minute so an OFP generated just before this click still counts as fresh,

@@ -454,7 +454,7 @@ public class PositionPoint
     public Dictionary<string, object?> ForServer() => new()
     {
         ["seq"] = Seq,
-        ["t"] = T.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
+        ["t"] = FlightTracker.IsoUtc(T),
         ["lat"] = Math.Round(Lat, 6),
         ["lon"] = Math.Round(Lon, 6),
         ["alt_ft"] = Math.Round(AltFt),

@@ -366,7 +366,7 @@ public static partial class SelfTest
             var job = JsonSerializer.Deserialize<List<AircraftInfo>>(
                 "[{\"id\":1,\"registration\":\"N101EA\",\"type_code\":\"BCS3\",\"tech_state\":\"deferred\"," +
                 "\"defects\":[{\"code\":\"22-04\",\"category\":\"C\",\"title\":\"Autothrottle inoperative\",\"due_at\":\"" +
-                DateTime.UtcNow.AddDays(9.5).ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture) + "\",\"status\":\"open\"}]}," +
+                FlightTracker.IsoUtc(DateTime.UtcNow.AddDays(9.5)) + "\",\"status\":\"open\"}]}," +
                 "{\"id\":2,\"registration\":\"N102EA\",\"type_code\":\"BCS3\",\"tech_state\":\"grounded\"," +
                 "\"defects\":[{\"code\":\"AOG\",\"category\":\"AOG\",\"title\":\"Severe hard landing\"}]}]", snakeCase)!;
             Check(job.Count == 2 && job[0].Display.EndsWith("(MEL x1)") && !job[0].Unavailable &&
